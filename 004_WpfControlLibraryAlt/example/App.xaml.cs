@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WpfControlLibraryAltExample
+{
+    public partial class App : Application
+    {
+    }
+}
