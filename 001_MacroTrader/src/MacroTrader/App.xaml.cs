@@ -3,7 +3,6 @@ using JalsaTra;
 using QuariRia;
 using System.Threading;
 using System.Threading.Tasks;
-using RockyAnalysis;
 using MacroTrader.ViewModel;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using TelteVio;
 using System.IO;
 using System.Diagnostics;
 using System.Xml.Serialization;
-using MahApps.Metro;
 using System.Runtime.ExceptionServices;
 using System.Security.Permissions;
 using System.ComponentModel;
@@ -34,7 +32,7 @@ namespace MacroTrader
         public static ViewModel.RockyModel rockyModel = new ViewModel.RockyModel();
         public static QuariRiager quariRiager = new QuariRiager(AppLogPrefix);
         
-        public static RockyAsyncClientTcp rockySockClientTcp = new RockyAsyncClientTcp();
+        public static ObterexAsyncClientTcp rockySockClientTcp = new ObterexAsyncClientTcp();
 
         /// <summary>
         /// Kept in a static field so the named mutex stays referenced for the whole process
@@ -74,7 +72,7 @@ namespace MacroTrader
             // Handlers are attached only after the shortcut and demo data are set up, so events
             // raised earlier are not relayed.
             quariRiager.handlerCustomLog = new QuariRiager.onCustomLog(onCustomLog);
-            rockySockClientTcp.handlerCustomEvent = new RockyAsyncClientTcp.onCustomEvent(onCustomEvent);
+            rockySockClientTcp.handlerCustomEvent = new ObterexAsyncClientTcp.onCustomEvent(onCustomEvent);
 
             base.OnStartup(e);
         }
@@ -137,7 +135,7 @@ namespace MacroTrader
             }
              
             // show message box...
-            DialogMessageBox dlg = new DialogMessageBox("Report the problem", "Send the log report to the administrator");
+            DialogMsgBox dlg = new DialogMsgBox("Report the problem", "Send the log report to the administrator");
             dlg.ShowDialog();
         }
 

@@ -40,6 +40,7 @@ namespace MacroTrader
             // The header checkbox binds isAllItemsMultiStrategies, so its DataContext is pointed
             // at the main model explicitly.
             this.checkall_multistrategies.DataContext = this.DataContext;
+            ViewModelActions.handlerUpdateTerminalExpert = UpdateTerminalExpert;
         }
 
         /// <summary>
@@ -227,10 +228,11 @@ namespace MacroTrader
                 UpdateView(false);
 
                 // With at most one row, the row is only the "+" entry, so the bulk-action toolbar
-                // is hidden. Nothing here shows it again.
+                // is hidden; a strategy with rows shows it again.
                 if (model.ItemsSelectedMultiStrategy.MultiStrategyActions.Count > 1)
                 {
                     model.ItemsSelectedMultiStrategy.MultiStrategyActions[1].setSelected(model.ItemsSelectedMultiStrategy.MultiStrategyActions[1].IsSelected);
+                    App.rockyModel.sheetMultiStrategies.tbst_actions.Visibility = Visibility.Visible;
                 }
                 else
                 {
@@ -240,6 +242,7 @@ namespace MacroTrader
                 if (model.ItemsSelectedMultiStrategy.MultiStrategyConditions.Count > 1)
                 {
                     model.ItemsSelectedMultiStrategy.MultiStrategyConditions[1].setSelected(model.ItemsSelectedMultiStrategy.MultiStrategyConditions[1].IsSelected);
+                    App.rockyModel.sheetMultiStrategies.tbst_conditions.Visibility = Visibility.Visible;
                 }
                 else
                 {

@@ -53,6 +53,7 @@ namespace MacroTrader
             checkall_strategies.DataContext = DataContext;
             isInEditing = false;
             checkall_positions.DataContext = DataContext;
+            ViewModelStrategies.handlerUpdateTerminalExpert = UpdateTerminalExpert;
             var dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += dispatcherTimer_Tick;
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 1);

@@ -22,9 +22,15 @@ namespace MacroTrader
     public partial class SheetTerminals : UserControl
     {
         MainWindowViewModel model;
+        /// <summary>
+        /// The "Add terminal" row is a template set by a style, where Click cannot be wired, so its
+        /// button runs this command.
+        /// </summary>
+        public AnotherCommandImplementation AddNewCommand { get; }
 
         public SheetTerminals()
         {
+            AddNewCommand = new AnotherCommandImplementation(o => Button_ClickAddNew(null, null));
             // DataContext is set before InitializeComponent so the bindings in the markup resolve
             // against the main model from the start.
             this.DataContext = App.rockyModel.mainModel;
@@ -90,7 +96,8 @@ namespace MacroTrader
                     // still been advanced for them.
                     if ((symbolls[i].Attributes["symbol"] != null) && (symbolls[i].Attributes["pipv"] != null) && (symbolls[i].Attributes["spread"] != null) && (symbolls[i].Attributes["margin"] != null) && (symbolls[i].Attributes["minpos"] != null) && (symbolls[i].Attributes["digits"] != null))
                     {
-                        if (bAllFalse) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbolls[i].Attributes["symbol"].Value, InstrumentPipV = symbolls[i].Attributes["pipv"].Value, InstrumentSpread = symbolls[i].Attributes["spread"].Value, InstrumentMargin = symbolls[i].Attributes["margin"].Value, InstrumentMinPos = symbolls[i].Attributes["minpos"].Value, InstrumentDigits = symbolls[i].Attributes["digits"].Value }, idxTTS, false);
+                        // Symbols sorting after every existing entry are appended.
+                        if (bAllFalse || idxTTS >= terminal.TerminalInstruments.Count) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbolls[i].Attributes["symbol"].Value, InstrumentPipV = symbolls[i].Attributes["pipv"].Value, InstrumentSpread = symbolls[i].Attributes["spread"].Value, InstrumentMargin = symbolls[i].Attributes["margin"].Value, InstrumentMinPos = symbolls[i].Attributes["minpos"].Value, InstrumentDigits = symbolls[i].Attributes["digits"].Value }, idxTTS, false);
                         else
                         {
                             int comp = String.Compare(terminal.TerminalInstruments[idxTTS].InstrumentName, symbolls[i].Attributes["symbol"].Value, true);

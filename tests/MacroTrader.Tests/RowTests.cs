@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JalsaTra;
+using MacroTrader.Domain;
+using Xunit;
+
+namespace MacroTrader.Tests
+{
+    public class RowTests
+    {
+        [Fact]
+        public void NewStrategyIsNeitherScheduledNorLoaded()
+        {
+            ViewModelStrategies strategy = new ViewModelStrategies();
+
+            Assert.Equal("Unloaded", Global.GetStatusDef(strategy.StrategyStatusCode, strategy.StrategyScheduled).text);
+            Assert.Equal(UserStatusCode.STRATEGY_REVERSE_NO, strategy.StrategyStatusReverse);
+            Assert.NotEqual(strategy.StrategyUnique, new ViewModelStrategies().StrategyUnique);
+        }
+
+        [Fact]
+        public void TerminalAndExpertCountTheRowsThatUseThem()
+        {
+            ViewModelTerminals terminalA = new ViewModelTerminals();
+            ViewModelTerminals terminalB = new ViewModelTerminals();
+            ViewModelExperts expert = new ViewModelExperts();
+
+            ViewModelStrategies strategy = new ViewModelStrategies { StrategyTerminal = terminalA, StrategyExpert = expert };
+            ViewModelActions action = new ViewModelActions { ActionID = 7, ActionTerminal = terminalA, ActionExpert = expert };
+            Assert.Equal(2, terminalA.TerminalRefs);
+            Assert.Equal(2, expert.ExpertRefs);
+
+            strategy.StrategyTerminal = terminalB;
+            strategy.StrategyTerminal = terminalB;
+            Assert.Equal(1, terminalA.TerminalRefs);
+            Assert.Equal(1, terminalB.TerminalRefs);
+
+            ViewModelActions plus = new ViewModelActions { ActionID = -1, ActionLastRow = true, ActionTerminal = terminalB, ActionExpert = expert };
+            ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { action, plus } };
+            Assert.False(multi.RemoveAction(plus));
+            Assert.True(multi.RemoveAction(action));
+            Assert.Equal(0, terminalA.TerminalRefs);
+            Assert.Equal(2, expert.ExpertRefs);
+            Assert.Equal(new[] { plus }, multi.MultiStrategyActions);
+        }
+
+        [Fact]
+        public void OnlyAChangeOfATerminalOrExpertSetBeforeReachesTheSheet()
+        {
+            ViewModelStrategies strategy = new ViewModelStrategies();
+            List<string> updates = new List<string>();
+            ViewModelStrategies.handlerUpdateTerminalExpert = (s, sUpdate) => { if (s == strategy) updates.Add(sUpdate); };
+            try
+            {
+                strategy.StrategyTerminal = new ViewModelTerminals();
+                strategy.StrategyExpert = new ViewModelExperts();
+                ViewModelTerminals terminal = new ViewModelTerminals();
+                strategy.StrategyTerminal = terminal;
+                strategy.StrategyTerminal = terminal;
+                strategy.StrategyExpert = new ViewModelExperts();
+            }
+            finally
+            {
+                ViewModelStrategies.handlerUpdateTerminalExpert = null;
+            }
+
+            Assert.Equal(new[] { "StrategyTerminal", "StrategyExpert" }, updates);
+        }
+
+        [Fact]
+        public void ClonedActionsAndParamsAreIndependentOfTheirSource()
+        {
+            ViewModelTerminals terminal = new ViewModelTerminals();
+            ViewModelExperts expert = new ViewModelExperts();
+            expert.AddParams(new ViewModelParams { ParamName = "Lots", ParamValue = "1", ParamMandatory = true });
+            ViewModelActions action = new ViewModelActions { ActionID = 3, ActionTerminal = terminal, ActionExpert = expert, ActionInstrument = "EURUSD", ActionParams = expert.CloneParams() };
+            ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { action } };
+
+            List<ViewModelActions> clones = multi.CloneActions();
+            clones[0].ActionParams[0].ParamValue = "5";
+            action.ActionParams[0].ParamValue = "2";
+
+            Assert.NotSame(action, clones[0]);
+            Assert.Equal("EURUSD", clones[0].ActionInstrument);
+            Assert.Equal("1", expert.ExpertParams[0].ParamValue);
+            Assert.Equal("5", clones[0].ActionParams[0].ParamValue);
+            Assert.True(clones[0].ActionParams[0].ParamMandatory);
+            Assert.Equal(2, terminal.TerminalRefs);
+        }
+
+        [Fact]
+        public void ActionsGoBeforeThePlusRowAndSelectAllSkipsIt()
+        {
+            ViewModelActions plus = new ViewModelActions { ActionID = -1, ActionLastRow = true };
+            ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { plus } };
+            ViewModelActions first = new ViewModelActions { ActionID = 1 };
+            ViewModelActions second = new ViewModelActions { ActionID = 2 };
+
+            multi.AddActions(first);
+            multi.AddActions(second);
+            multi.isAllItemsActions = true;
+            multi.SelectAllActions();
+
+            Assert.Equal(new[] { first, second, plus }, multi.MultiStrategyActions);
+            Assert.True(first.IsSelected && second.IsSelected);
+            Assert.False(plus.IsSelected);
+        }
+
+        [Fact]
+        public void InstrumentsInsertAtTheirPlaceAndSelectAllFlipsAllButTheFilterRow()
+        {
+            ViewModelTerminals terminal = new ViewModelTerminals();
+            terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "EURUSD" }, 0, false);
+            terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "USDJPY" }, 5, false);
+            terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "GBPUSD" }, 1, true);
+            terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "0", InstrumentFilter = true }, 0, false);
+            Assert.Equal(new[] { "0", "EURUSD", "GBPUSD", "USDJPY" }, terminal.TerminalInstruments.Select(x => x.InstrumentName));
+
+            terminal.SelectAllTerminalInstruments(terminal.TerminalInstruments);
+            Assert.Equal(new[] { false, true, true, true }, terminal.TerminalInstruments.Select(x => x.IsSelected));
+
+            terminal.SelectAllTerminalInstruments(terminal.TerminalInstruments);
+            Assert.DoesNotContain(terminal.TerminalInstruments, x => x.IsSelected);
+        }
+
+        [Fact]
+        public void CommandQueueDropsDuplicatesAndIsClearedPerTerminal()
+        {
+            MainWindowViewModel model = new MainWindowViewModel();
+            string sMt4 = @"C:\Users\me\AppData\Roaming\MetaQuotes\Terminal\AB12\";
+            string sMt5 = @"C:\Users\me\AppData\Roaming\MetaQuotes\Terminal\CD34\";
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt4 + @"MQL4\Files\mseam\protocol.json", sContent = "{\"protocol\":\"terminal_emergency\"}", sDescription = "Call emergency" });
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt4 + @"MQL4\Files\mseam\protocol.json", sContent = "{\"protocol\":\"terminal_emergency\"}", sDescription = "Call emergency" });
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt4 + @"MQL4\Files\mseam\protocol.json", sContent = "{\"protocol\":\"position_breakeven\"}", sDescription = "Breakeven" });
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt5 + @"MQL5\Files\mseam\protocol.json", sContent = "{\"protocol\":\"terminal_emergency\"}", sDescription = "Call emergency" });
+            Assert.Equal(3, model.ItemsProtocols.Count);
+
+            model.RemoveProtocol(sMt4);
+
+            Assert.Equal(sMt5 + @"MQL5\Files\mseam\protocol.json", Assert.Single(model.ItemsProtocols).sFilePath);
+        }
+    }
+}
