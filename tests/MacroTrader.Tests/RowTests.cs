@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using JalsaTra;
 using MacroTrader.Domain;
@@ -10,13 +11,36 @@ namespace MacroTrader.Tests
     public class RowTests
     {
         [Fact]
-        public void NewStrategyIsNeitherScheduledNorLoaded()
+        public void StatusTextFollowsCodeAndScheduleAndNewStrategyIsNeitherScheduledNorLoaded()
         {
             ViewModelStrategies strategy = new ViewModelStrategies();
-
-            Assert.Equal("Unloaded", Global.GetStatusDef(strategy.StrategyStatusCode, strategy.StrategyScheduled).text);
-            Assert.Equal(UserStatusCode.STRATEGY_REVERSE_NO, strategy.StrategyStatusReverse);
+            List<string> changed = new List<string>();
+            strategy.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Assert.Equal("Unloaded", strategy.StrategyStatusText);
             Assert.NotEqual(strategy.StrategyUnique, new ViewModelStrategies().StrategyUnique);
+
+            strategy.StrategyScheduled = new DateTime(2026, 12, 14, 8, 20, 0);
+            Assert.Equal("Scheduled", strategy.StrategyStatusText);
+            strategy.StrategyStatusCode = UserStatusCode.STRATEGY_RUN_YES;
+            Assert.Equal("Loaded", strategy.StrategyStatusText);
+            strategy.StrategyStatusCode = UserStatusCode.STRATEGY_RUN_YES;
+
+            Assert.Equal(2, changed.Count(x => x == "StrategyStatusText"));
+            Assert.Equal("MM Unloaded", new ViewModelTerminals().TerminalStatusText);
+        }
+
+        [Fact]
+        public void PositionCellsShowEachTerminalReadingAgain()
+        {
+            ViewModelPositions position = new ViewModelPositions { PositionStopLossReal = "1.1000", PositionTakeProfitReal = "1.2000" };
+            position.PositionStopLoss = "Editing";
+            position.PositionTakeProfit = "1.2500";
+
+            position.PositionStopLossReal = "1.1000";
+            position.PositionTakeProfitReal = "1.2000";
+
+            Assert.Equal("1.1000", position.PositionStopLoss);
+            Assert.Equal("1.2000", position.PositionTakeProfit);
         }
 
         [Fact]
@@ -122,6 +146,33 @@ namespace MacroTrader.Tests
 
             terminal.SelectAllTerminalInstruments(terminal.TerminalInstruments);
             Assert.DoesNotContain(terminal.TerminalInstruments, x => x.IsSelected);
+        }
+
+        [Fact]
+        public void QueuedCommandsAreWrittenOldestFirstOncePerFileAndOnlyWhenTheFileIsGone()
+        {
+            string sFolder = TestFolders.NewFolder();
+            string sMt4 = Path.Combine(sFolder, "mt4-protocol.json");
+            string sMt5 = Path.Combine(sFolder, "mt5-protocol.json");
+            MainWindowViewModel model = new MainWindowViewModel();
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt4, sContent = "{\"protocol\":\"strategy_load\"}", sDescription = "Loading" });
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt5, sContent = "{\"protocol\":\"terminal_emergency\"}", sDescription = "Emergency" });
+            model.PushProtocol(new ProtocolInfo { sFilePath = sMt4, sContent = "{\"protocol\":\"strategy_unload\"}", sDescription = "Unloading" });
+
+            // The notice of each written command needs the main window, which cannot be made here;
+            // WriteProtocols reports that failure and goes on.
+            model.WriteProtocols();
+            Assert.Equal("{\"protocol\":\"strategy_load\"}", File.ReadAllText(sMt4));
+            Assert.Equal("{\"protocol\":\"terminal_emergency\"}", File.ReadAllText(sMt5));
+            Assert.Equal("Unloading", Assert.Single(model.ItemsProtocols).sDescription);
+
+            model.WriteProtocols();
+            Assert.Equal("{\"protocol\":\"strategy_load\"}", File.ReadAllText(sMt4));
+
+            File.Delete(sMt4);
+            model.WriteProtocols();
+            Assert.Equal("{\"protocol\":\"strategy_unload\"}", File.ReadAllText(sMt4));
+            Assert.Empty(model.ItemsProtocols);
         }
 
         [Fact]

@@ -58,6 +58,17 @@ namespace MacroTrader
         [SecurityPermissionAttribute(SecurityAction.Demand, Flags = SecurityPermissionFlag.ControlAppDomain)]
         protected override void OnStartup(StartupEventArgs e)
         {
+            // One instance: a second one posts WM_MT_SHOWME to every top-level window
+            // (HWND_BROADCAST), so the running one comes to the front, and ends before its
+            // StartupUri window is made.
+            if (!mutex.WaitOne(TimeSpan.Zero, true))
+            {
+                VelvaVio.Win32.PostMessage((IntPtr)0xffff, VelvaVio.Win32.WM_MT_SHOWME, IntPtr.Zero, IntPtr.Zero);
+                StartupUri = null;
+                Shutdown();
+                return;
+            }
+
             quariRiager.SetLogLevel(100);
             // With file logging off, log entries are seen only through onCustomLog.
             quariRiager.EnableLogToFile(false);

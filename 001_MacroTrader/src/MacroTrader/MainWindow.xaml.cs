@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
+using JalsaTra;
 using MacroTrader.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -34,6 +36,41 @@ namespace MacroTrader
             if (model.windowHeight > 0) Height = model.windowHeight;
             if (model.windowMaximized) WindowState = WindowState.Maximized;
             if (model.splitHeight > 0) row_log.Height = new GridLength(model.splitHeight);
+
+            // The relay agent ships beside MacroTrader.exe and runs along with it.
+            try
+            {
+                Global.CreateProcessCustom(Global.GetRootPath() + "MacroTraderAgent.exe", "MacroTraderAgent");
+            }
+            catch (Exception ex)
+            {
+                Global.PushError("MacroTraderAgent not started: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// A second MacroTrader posts WM_MT_SHOWME before it ends; WM_MT_CLOSEOLD closes this one.
+        /// </summary>
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            HwndSource hs = PresentationSource.FromVisual(this) as HwndSource;
+            if (hs != null) hs.AddHook(WndProc);
+        }
+
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == VelvaVio.Win32.WM_MT_SHOWME)
+            {
+                Show();
+                if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+                Activate();
+            }
+            else if (msg == VelvaVio.Win32.WM_MT_CLOSEOLD)
+            {
+                Close();
+            }
+            return IntPtr.Zero;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -289,15 +289,21 @@ namespace MacroTrader
                     }
                 }
 
+                // A committed value that differs from the terminal's is sent; the other side keeps the
+                // terminal's value, and the "Editing" placeholder left untouched sends nothing.
+                bool bSend = e.EditAction == DataGridEditAction.Commit && (e.EditingElement as TextBox)?.Text != "Editing";
+                ViewModelPositions edited = (ViewModelPositions)e.Row.DataContext;
                 // Copies the typed text back to the row, replacing the "Editing" placeholder set
                 // when the edit began.
                 if (e.Column.SortMemberPath == "PositionTakeProfit")
                 {
                     ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = ((TextBox)e.EditingElement).Text;
+                    if (bSend && edited.PositionTakeProfit != edited.PositionTakeProfitReal) ModifyPositionTPSL(edited, edited.PositionStopLossReal, edited.PositionTakeProfit);
                 }
                 else if( e.Column.SortMemberPath == "PositionStopLoss" )
                 {
                     ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = ((TextBox)e.EditingElement).Text;
+                    if (bSend && edited.PositionStopLoss != edited.PositionStopLossReal) ModifyPositionTPSL(edited, edited.PositionStopLoss, edited.PositionTakeProfitReal);
                 }
             }
         }

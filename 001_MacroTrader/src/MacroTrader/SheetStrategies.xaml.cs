@@ -79,6 +79,8 @@ namespace MacroTrader
                 sFilter = sFilter.ToUpper();
                 dg_instruments.ItemsSource = _model.ItemsSelectedStrategy.StrategyTerminal.TerminalInstruments.FindAll(
                     x => x.InstrumentFilter == true || x.IsSelected == true && (sFilter=="" || x.InstrumentName.IndexOf(sFilter)>-1));
+                dg_instruments.SelectedItem = ((List<ViewModelInstruments>)dg_instruments.ItemsSource).Find(
+                    x => x.InstrumentFilter == false && x.InstrumentName == _model.ItemsSelectedStrategy.StrategyInstrument);
                 if (this.dg_instruments.Items.Count * 24 > (this.dg_instruments.ActualHeight - 32))
                 {
                     this.filter_instrument.Margin = new Thickness(0, 32, 18, 0);
@@ -1801,13 +1803,19 @@ namespace MacroTrader
                         position.PositionInUpdate = "";
                     }
                 }
+                // A committed value that differs from the terminal's is sent; the other side keeps the
+                // terminal's value, and the "Editing" placeholder left untouched sends nothing.
+                bool bSend = e.EditAction == DataGridEditAction.Commit && (e.EditingElement as TextBox)?.Text != "Editing";
+                ViewModelPositions edited = (ViewModelPositions)e.Row.DataContext;
                 if (e.Column.SortMemberPath == "PositionTakeProfit")
                 {
                     ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = ((TextBox)e.EditingElement).Text;
+                    if (bSend && edited.PositionTakeProfit != edited.PositionTakeProfitReal) ModifyPositionTPSL(edited, edited.PositionStopLossReal, edited.PositionTakeProfit);
                 }
                 else if (e.Column.SortMemberPath == "PositionStopLoss")
                 {
                     ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = ((TextBox)e.EditingElement).Text;
+                    if (bSend && edited.PositionStopLoss != edited.PositionStopLossReal) ModifyPositionTPSL(edited, edited.PositionStopLoss, edited.PositionTakeProfitReal);
                 }
             }
         }
@@ -1883,6 +1891,14 @@ namespace MacroTrader
             catch (Exception)
             {
             }
+        }
+
+        private void dg_instruments_SelectedCellsChanged(object sender, SelectedCellsChangedEventArgs e)
+        {
+            if (e.AddedCells.Count == 0 || _model.ItemsSelectedStrategy == null) return;
+            var instrument = e.AddedCells[0].Item as ViewModelInstruments;
+            if (instrument == null || instrument.InstrumentFilter) return;
+            _model.ItemsSelectedStrategy.StrategyInstrument = instrument.InstrumentName;
         }
 
         private void txt_filter_instrument_Loaded(object sender, RoutedEventArgs e)

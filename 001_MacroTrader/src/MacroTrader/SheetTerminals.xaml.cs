@@ -822,6 +822,7 @@ namespace MacroTrader
             // Status must be refreshed first, because LoadPositions reads TerminalStatusCode.
             for (int i = 0; i < model.ItemsTerminals.Count; i++)
                 CheckTerminalStatus(model.ItemsTerminals[i]);
+            model.WriteProtocols();
             // Reset every flag so that, after loading, 0 marks only positions missing from their
             // terminal's file.
             for (int i = 0; i < model.ItemsPositions.Count; i++)

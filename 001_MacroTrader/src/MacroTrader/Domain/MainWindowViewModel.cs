@@ -931,6 +931,29 @@ namespace MacroTrader.Domain
 
             return true;
         }
+        /// <summary>
+        /// Writes the oldest queued command of each terminal to its protocol.json once the file is
+        /// gone (the EA takes it away when it has read it), then pops it. Called once a second.
+        /// </summary>
+        public void WriteProtocols()
+        {
+            List<string> listPaths = new List<string>();
+            foreach (ProtocolInfo protocol in ItemsProtocols.ToArray())
+            {
+                if (listPaths.Contains(protocol.sFilePath)) continue;
+                listPaths.Add(protocol.sFilePath);
+                try
+                {
+                    if (System.IO.File.Exists(protocol.sFilePath)) continue;
+                    System.IO.File.WriteAllText(protocol.sFilePath, protocol.sContent);
+                    PopProtocol(protocol);
+                }
+                catch (Exception ex)
+                {
+                    Global.PushException(ex.Message, new StackTrace(true).GetFrame(0).GetFileName(), new StackTrace(true).GetFrame(0).GetFileLineNumber());
+                }
+            }
+        }
         public bool RemoveProtocol(string strDatapath)
         {
             for (int i = 0; i < ItemsProtocols.Count; i++)

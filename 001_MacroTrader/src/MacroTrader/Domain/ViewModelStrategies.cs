@@ -142,7 +142,12 @@ namespace MacroTrader.Domain
         public DateTime StrategyScheduled
         {
             get { return _strategy_scheduled; }
-            set { this.MutateVerbose(ref _strategy_scheduled, value, RaisePropertyChanged()); }
+            set
+            {
+                if (_strategy_scheduled == value) return;
+                this.MutateVerbose(ref _strategy_scheduled, value, RaisePropertyChanged());
+                RaisePropertyChanged()(new PropertyChangedEventArgs("StrategyStatusText"));
+            }
         }
 
         [Persist("StrategyChartId", Ignore = false)]
@@ -163,7 +168,22 @@ namespace MacroTrader.Domain
         public UserStatusCode StrategyStatusCode
         {
             get { return _strategy_status_code; }
-            set { this.MutateVerbose(ref _strategy_status_code, value, RaisePropertyChanged()); }
+            set
+            {
+                if (_strategy_status_code == value) return;
+                this.MutateVerbose(ref _strategy_status_code, value, RaisePropertyChanged());
+                RaisePropertyChanged()(new PropertyChangedEventArgs("StrategyStatusText"));
+            }
+        }
+
+        /// <summary>
+        /// The status column's text, from Global's table; an unloaded strategy with a load time
+        /// shows "Scheduled".
+        /// </summary>
+        [Persist("StrategyStatusText", Ignore = true)]
+        public string StrategyStatusText
+        {
+            get { return Global.GetStatusDef(StrategyStatusCode, StrategyScheduled).text; }
         }
 
         [Persist("StrategyStatusReverse", Ignore = true)]

@@ -127,7 +127,18 @@ namespace MacroTrader.Domain
         public UserStatusCode TerminalStatusCode
         {
             get { return _terminal_status_code; }
-            set { this.MutateVerbose(ref _terminal_status_code, value, RaisePropertyChanged()); }
+            set
+            {
+                if (_terminal_status_code == value) return;
+                this.MutateVerbose(ref _terminal_status_code, value, RaisePropertyChanged());
+                RaisePropertyChanged()(new PropertyChangedEventArgs("TerminalStatusText"));
+            }
+        }
+
+        [Persist("TerminalStatusText", Ignore = true)]
+        public string TerminalStatusText
+        {
+            get { return Global.GetStatusDef(TerminalStatusCode, DateTime.MaxValue).text; }
         }
 
         [Persist("TerminalRefs", Ignore = true)]
