@@ -18,42 +18,22 @@ using Newtonsoft.Json.Linq;
 
 namespace MacroTraderServer
 {
-    public class NewsFeed
+    public class NewsFeed : TcpService
     {
         /// <summary>
         /// Every field the program reads; those the data file has no column for are empty.
         /// </summary>
         private static readonly string[] sFields = { "ID", "report_id", "name", "country", "trigger1", "trigger2", "trigger3", "trigger1_percent", "trigger2_percent", "trigger3_percent", "alt_trigger1", "alt_trigger2", "alt_trigger3", "alt_trigger1_percent", "alt_trigger2_percent", "alt_trigger3_percent", "datetime", "time", "date", "date2", "day_of_week", "date_count", "deviation", "signal_send", "hide", "auto_hide", "need_record", "prior", "actual", "fcast", "modif", "risk", "performance", "instrument_id" };
 
-        private readonly TcpListener _listener;
         private readonly string _eventsFile;
 
         public NewsFeed(IPAddress address, int nPort, string sEventsFile)
+            : base(address, nPort)
         {
-            _listener = new TcpListener(address, nPort);
             _eventsFile = sEventsFile;
         }
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public void Start()
-        {
-            _listener.Start();
-            Task.Run(AcceptLoop);
-        }
-
-        private async Task AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private async Task Serve(TcpClient client)
+        protected override async Task Serve(TcpClient client)
         {
             using (client)
             {
@@ -95,7 +75,7 @@ namespace MacroTraderServer
             return sLines.Skip(1).Select(x => sHeader.Zip(x.Split(';'), (k, v) => (k, v)).ToDictionary(p => p.k, p => p.v)).ToList();
         }
 
-        public JArray GetEvents(int nWeekShift)
+        private JArray GetEvents(int nWeekShift)
         {
             TimeZoneInfo estZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
             DateTime today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estZone).Date;
@@ -126,7 +106,7 @@ namespace MacroTraderServer
             return result;
         }
 
-        public JArray GetSummary()
+        private JArray GetSummary()
         {
             return new JArray(ReadWeeklyEvents().Select(e => (e["name"], e["country"])).Distinct()
                 .Select(x => new JObject { { "event_name", x.Item1 }, { "country", x.Item2 } }));

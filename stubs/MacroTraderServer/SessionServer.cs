@@ -15,43 +15,18 @@ using Newtonsoft.Json.Linq;
 
 namespace MacroTraderServer
 {
-    public class SessionServer
+    public class SessionServer : TcpService
     {
-        private readonly TcpListener _listener;
         private readonly string _usersFile;
         private int _sessionCount;
 
         public SessionServer(IPAddress address, int nPort, string sUsersFile)
+            : base(address, nPort)
         {
-            _listener = new TcpListener(address, nPort);
             _usersFile = sUsersFile;
         }
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public void Start()
-        {
-            _listener.Start();
-            Task.Run(AcceptLoop);
-        }
-
-        public void Stop()
-        {
-            _listener.Stop();
-        }
-
-        private async Task AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private async Task Serve(TcpClient client)
+        protected override async Task Serve(TcpClient client)
         {
             string sSessionId = "S" + Interlocked.Increment(ref _sessionCount).ToString("00000");
             using (client)
