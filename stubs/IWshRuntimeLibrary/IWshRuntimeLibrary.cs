@@ -1,6 +1,7 @@
 // Stand-in for the Windows Script Host COM library (IWshRuntimeLibrary), which cannot be referenced
-// outside Windows. It has only what MacroTrader's Global calls. A shortcut here is a small text file
-// of "TargetPath=" and "Description=" lines, not a Windows .lnk; opening an existing one reads its
+// outside Windows. It has only what MacroTrader's Global calls. On Windows each call is handed on,
+// late-bound, to the COM object WScript.Shell, so shortcuts are real .lnk files. Elsewhere a shortcut
+// is a small text file of "TargetPath=" and "Description=" lines; opening an existing one reads its
 // target back.
 using System;
 using System.IO;
@@ -16,21 +17,36 @@ namespace IWshRuntimeLibrary
 
     public class WshShell
     {
-        public WshSpecialFolders SpecialFolders { get; } = new WshSpecialFolders();
+        private readonly dynamic _shell = OperatingSystem.IsWindows() ? Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")) : null;
+
+        public WshSpecialFolders SpecialFolders { get; }
+
+        public WshShell()
+        {
+            SpecialFolders = new WshSpecialFolders(_shell);
+        }
 
         public object CreateShortcut(string sPath)
         {
-            return new WshShortcut(sPath);
+            return new WshShortcut(sPath, _shell == null ? null : _shell.CreateShortcut(sPath));
         }
     }
 
     public class WshSpecialFolders
     {
+        private readonly dynamic _shell;
+
+        internal WshSpecialFolders(dynamic shell)
+        {
+            _shell = shell;
+        }
+
         /// <summary>
         /// Names a folder the way Windows Script Host does ("Desktop", "Programs", ...).
         /// </summary>
         public object Item(object index)
         {
+            if (_shell != null) return _shell.SpecialFolders.Item(index);
             return Environment.GetFolderPath((Environment.SpecialFolder)Enum.Parse(typeof(Environment.SpecialFolder), index.ToString(), true));
         }
     }
@@ -38,24 +54,38 @@ namespace IWshRuntimeLibrary
     public class WshShortcut : IWshShortcut
     {
         private readonly string _path;
+        private readonly dynamic _link;
+        private string _targetPath = "";
+        private string _description = "";
 
-        public string TargetPath { get; set; } = "";
-        public string Description { get; set; } = "";
+        public string TargetPath
+        {
+            get { return _link != null ? (string)_link.TargetPath : _targetPath; }
+            set { if (_link != null) _link.TargetPath = value; else _targetPath = value; }
+        }
 
-        public WshShortcut(string sPath)
+        public string Description
+        {
+            get { return _link != null ? (string)_link.Description : _description; }
+            set { if (_link != null) _link.Description = value; else _description = value; }
+        }
+
+        internal WshShortcut(string sPath, dynamic link)
         {
             _path = sPath;
-            if (!File.Exists(sPath)) return;
+            _link = link;
+            if (_link != null || !File.Exists(sPath)) return;
             foreach (string sLine in File.ReadAllLines(sPath))
             {
-                if (sLine.StartsWith("TargetPath=")) TargetPath = sLine.Substring("TargetPath=".Length);
-                else if (sLine.StartsWith("Description=")) Description = sLine.Substring("Description=".Length);
+                if (sLine.StartsWith("TargetPath=")) _targetPath = sLine.Substring("TargetPath=".Length);
+                else if (sLine.StartsWith("Description=")) _description = sLine.Substring("Description=".Length);
             }
         }
 
         public void Save()
         {
-            File.WriteAllLines(_path, new[] { "TargetPath=" + TargetPath, "Description=" + Description });
+            if (_link != null) _link.Save();
+            else File.WriteAllLines(_path, new[] { "TargetPath=" + TargetPath, "Description=" + Description });
         }
     }
 }

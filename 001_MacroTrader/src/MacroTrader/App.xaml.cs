@@ -137,7 +137,7 @@ namespace MacroTrader
 
                 // Opens the log file with whatever program the shell associates with .txt.
                 Process process = new Process();
-                process.StartInfo = new ProcessStartInfo(sPath);
+                process.StartInfo = new ProcessStartInfo(sPath) { UseShellExecute = true };
                 process.Start();
             }
             catch (Exception)

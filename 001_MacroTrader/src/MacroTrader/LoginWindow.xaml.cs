@@ -12,6 +12,8 @@ namespace MacroTrader
     public partial class LoginWindow : Window
     {
         MainWindowViewModel model;
+        // The password signed in with, kept in memory only for the re-login after a reconnect.
+        public static string sSessionPassword = "";
 
         public LoginWindow()
         {
@@ -71,6 +73,7 @@ namespace MacroTrader
                     {
                         model.socketAuthorized = true;
                         App.rockyModel.bLoggedIn = true;
+                        sSessionPassword = pwd_password.Password;
                         // Without "remember password" the config keeps no password.
                         model.loginPassword = model.settingRememberPassword ? pwd_password.Password : "";
                         Close();

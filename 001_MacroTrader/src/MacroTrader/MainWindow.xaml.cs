@@ -49,7 +49,7 @@ namespace MacroTrader
         }
 
         /// <summary>
-        /// A second MacroTrader posts WM_MT_SHOWME before it ends; WM_MT_CLOSEOLD closes this one.
+        /// A second MacroTrader posts WM_MT_SHOWME before it ends.
         /// </summary>
         protected override void OnSourceInitialized(EventArgs e)
         {
@@ -65,10 +65,6 @@ namespace MacroTrader
                 Show();
                 if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
                 Activate();
-            }
-            else if (msg == VelvaVio.Win32.WM_MT_CLOSEOLD)
-            {
-                Close();
             }
             return IntPtr.Zero;
         }
@@ -123,7 +119,7 @@ namespace MacroTrader
 
         /// <summary>
         /// Server events once signed in: a reconnect opens a new session, which signs in again with
-        /// the saved credentials.
+        /// the user name and the password of this run.
         /// </summary>
         public void onCustomEvent(string sJson)
         {
@@ -131,7 +127,7 @@ namespace MacroTrader
             string sEvent = data["event"].ToString();
             if (sEvent == "open")
             {
-                LoginWindow.SendLogin(model.loginUsername, model.loginPassword);
+                LoginWindow.SendLogin(model.loginUsername, LoginWindow.sSessionPassword);
             }
             else if (sEvent == "message")
             {

@@ -358,6 +358,7 @@ namespace TelteVio
                         if (jResponse["protocol"].ToString() == "connect_res")
                         {
                             clientInfo.sessionId = jResponse["session_id"].ToString();
+                            clientInfo.heartbeat = DateTime.UtcNow;
 
                             IPEndPoint epRemote = (IPEndPoint)clientInfo.clientSocket.RemoteEndPoint;
                             NotifyParent("open", "Connected to server", epRemote.Address.ToString(), epRemote.Port.ToString());
