@@ -97,7 +97,9 @@ namespace MacroTrader.Tests
         {
             ViewModelTerminals terminal = new ViewModelTerminals();
             ViewModelExperts expert = new ViewModelExperts();
-            expert.AddParams(new ViewModelParams { ParamName = "Lots", ParamValue = "1", ParamMandatory = true });
+            expert.AddParams(new ViewModelParams { ParamName = "Lots", ParamValue = "1" });
+            // The expert grid's header box ticks the flag that strategies and actions copy.
+            expert.SelectAllExpertParams(expert.ExpertParams);
             ViewModelActions action = new ViewModelActions { ActionID = 3, ActionTerminal = terminal, ActionExpert = expert, ActionInstrument = "EURUSD", ActionParams = expert.CloneParams() };
             ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { action } };
 

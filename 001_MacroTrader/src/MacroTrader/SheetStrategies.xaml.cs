@@ -1897,7 +1897,20 @@ namespace MacroTrader
         {
             if (e.AddedCells.Count == 0 || _model.ItemsSelectedStrategy == null) return;
             var instrument = e.AddedCells[0].Item as ViewModelInstruments;
-            if (instrument == null || instrument.InstrumentFilter) return;
+            if (instrument == null || instrument.InstrumentFilter || instrument.InstrumentName == _model.ItemsSelectedStrategy.StrategyInstrument) return;
+            if (_model.ItemsSelectedStrategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_YES)
+            {
+                var dialog = new DialogMsgBox("Question", "You must unload a strategy before editing it. Do you want to unload?");
+                dialog.ShowDialog();
+                if (dialog.mbResult != "yes")
+                {
+                    // The strategy's own instrument is selected again.
+                    dg_instruments.SelectedItem = ((List<ViewModelInstruments>)dg_instruments.ItemsSource).Find(
+                        x => x.InstrumentFilter == false && x.InstrumentName == _model.ItemsSelectedStrategy.StrategyInstrument);
+                    return;
+                }
+                UnloadStrategy(_model.ItemsSelectedStrategy);
+            }
             _model.ItemsSelectedStrategy.StrategyInstrument = instrument.InstrumentName;
         }
 

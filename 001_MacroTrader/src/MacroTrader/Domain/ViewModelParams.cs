@@ -5,8 +5,8 @@ using elios.Persist;
 namespace MacroTrader.Domain
 {
     /// <summary>
-    /// One input parameter of an expert, a strategy or an action. IsSelected is the flag set in the
-    /// expert's parameter grid, which the header box copies into the strategies' ParamMandatory.
+    /// One input parameter of an expert, a strategy or an action. IsSelected, the flag ticked in the
+    /// expert's parameter grid, is ParamMandatory under the grid's name.
     /// </summary>
     public class ViewModelParams : INotifyPropertyChanged
     {
@@ -16,7 +16,6 @@ namespace MacroTrader.Domain
         string _param_nickname = "";
         string _param_tooltip = "";
         string _param_value = "";
-        bool _is_selected;
 
         [Persist("ParamType", Ignore = false)]
         public string ParamType
@@ -36,7 +35,12 @@ namespace MacroTrader.Domain
         public bool ParamMandatory
         {
             get { return _param_mandatory; }
-            set { this.MutateVerbose(ref _param_mandatory, value, RaisePropertyChanged()); }
+            set
+            {
+                if (_param_mandatory == value) return;
+                this.MutateVerbose(ref _param_mandatory, value, RaisePropertyChanged());
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+            }
         }
 
         [Persist("ParamNickname", Ignore = false)]
@@ -60,11 +64,11 @@ namespace MacroTrader.Domain
             set { this.MutateVerbose(ref _param_value, value, RaisePropertyChanged()); }
         }
 
-        [Persist("IsSelected", Ignore = false)]
+        [Persist("IsSelected", Ignore = true)]
         public bool IsSelected
         {
-            get { return _is_selected; }
-            set { this.MutateVerbose(ref _is_selected, value, RaisePropertyChanged()); }
+            get { return ParamMandatory; }
+            set { ParamMandatory = value; }
         }
 
         /// <summary>
@@ -72,7 +76,7 @@ namespace MacroTrader.Domain
         /// </summary>
         public ViewModelParams Clone()
         {
-            return new ViewModelParams { ParamType = ParamType, ParamName = ParamName, ParamMandatory = ParamMandatory, ParamNickname = ParamNickname, ParamTooltip = ParamTooltip, ParamValue = ParamValue, IsSelected = IsSelected };
+            return new ViewModelParams { ParamType = ParamType, ParamName = ParamName, ParamMandatory = ParamMandatory, ParamNickname = ParamNickname, ParamTooltip = ParamTooltip, ParamValue = ParamValue };
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
