@@ -116,21 +116,44 @@ namespace MacroTrader.Tests
         }
 
         [Fact]
-        public void ActionsGoBeforeThePlusRowAndSelectAllSkipsIt()
+        public void ActionsAndConditionsGoBeforeThePlusRowAndSelectAllSkipsIt()
         {
             ViewModelActions plus = new ViewModelActions { ActionID = -1, ActionLastRow = true };
-            ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { plus } };
+            ViewModelConditions plusCondition = new ViewModelConditions { ConditionID = -1 };
+            ViewModelMultiStrategies multi = new ViewModelMultiStrategies { MultiStrategyActions = new List<ViewModelActions> { plus }, MultiStrategyConditions = new List<ViewModelConditions> { plusCondition } };
             ViewModelActions first = new ViewModelActions { ActionID = 1 };
             ViewModelActions second = new ViewModelActions { ActionID = 2 };
+            ViewModelConditions firstCondition = new ViewModelConditions { ConditionID = 1 };
+            ViewModelConditions secondCondition = new ViewModelConditions { ConditionID = 2 };
 
             multi.AddActions(first);
             multi.AddActions(second);
             multi.isAllItemsActions = true;
             multi.SelectAllActions();
+            multi.AddConditions(firstCondition);
+            multi.AddConditions(secondCondition);
+            multi.isAllItemsConditions = true;
+            multi.SelectAllConditions();
 
             Assert.Equal(new[] { first, second, plus }, multi.MultiStrategyActions);
             Assert.True(first.IsSelected && second.IsSelected);
             Assert.False(plus.IsSelected);
+            Assert.False(multi.RemoveCondition(plusCondition));
+            Assert.True(multi.RemoveCondition(firstCondition));
+            Assert.Equal(new[] { secondCondition, plusCondition }, multi.MultiStrategyConditions);
+            Assert.True(secondCondition.IsSelected);
+            Assert.False(plusCondition.IsSelected);
+        }
+
+        [Fact]
+        public void AConditionFindsItsCountryAndEventAmongThoseOfANewDownload()
+        {
+            ViewModelConditions condition = new ViewModelConditions { ConditionCountry = new ViewModelConditionCountry { Name = "USD" }, ConditionEvent = new ViewModelConditionEvent { Name = "CPI m/m", Country = "USD" } };
+            List<ViewModelConditionCountry> countries = new List<ViewModelConditionCountry> { new ViewModelConditionCountry { Name = "EUR" }, new ViewModelConditionCountry { Name = "USD" } };
+            List<ViewModelConditionEvent> events = new List<ViewModelConditionEvent> { new ViewModelConditionEvent { Name = "CPI m/m", Country = "EUR" }, new ViewModelConditionEvent { Name = "CPI m/m", Country = "USD" } };
+
+            Assert.Equal(1, countries.IndexOf(condition.ConditionCountry));
+            Assert.Equal(1, events.IndexOf(condition.ConditionEvent));
         }
 
         [Fact]

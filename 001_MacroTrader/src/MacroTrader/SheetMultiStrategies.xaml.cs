@@ -82,9 +82,10 @@ namespace MacroTrader
                         return x.IsSelected && !x.InstrumentFilter;
                     });
                 }
-                // The action header checkbox binds isAllItemsActions, which lives on the strategy,
-                // so it follows the current selection.
+                // The header checkboxes bind isAllItemsActions and isAllItemsConditions, which live
+                // on the strategy, so they follow the current selection.
                 this.checkall_actions.DataContext = model.ItemsSelectedMultiStrategy;
+                this.checkall_conditions.DataContext = model.ItemsSelectedMultiStrategy;
             }
 
             if (bRefresh)
@@ -147,8 +148,9 @@ namespace MacroTrader
 
         #region MULTISTRATEGIES EVENTS
         /// <summary>
-        /// With oldStrategy null, this creates a disabled strategy holding one condition and one
-        /// "+" row, which is marked ActionLastRow with ID -1. Otherwise it copies the name and
+        /// With oldStrategy null, this creates a disabled strategy holding one condition, the
+        /// conditions' "+" row and the actions' "+" row, which is marked ActionLastRow; both have
+        /// ID -1. Otherwise it copies the name and
         /// clones the actions and conditions of oldStrategy. The new ID is random in both cases.
         /// </summary>
         private void AddMultiStrategy(ViewModelMultiStrategies oldStrategy)
@@ -165,6 +167,7 @@ namespace MacroTrader
                 newMultiStrategy.MultiStrategyActions = new List<ViewModelActions>();
                 newMultiStrategy.MultiStrategyConditions = new List<ViewModelConditions>();
                 newMultiStrategy.MultiStrategyConditions.Add(new ViewModelConditions() { ConditionID = Global.GetRandom(), ConditionCountry = (model.ItemsConditionCountries.Count > 0 ? model.ItemsConditionCountries[0] : new ViewModelConditionCountry()), ConditionEvent = new ViewModelConditionEvent() });
+                newMultiStrategy.MultiStrategyConditions.Add(new ViewModelConditions() { ConditionID = -1, ConditionCountry = newMultiStrategy.MultiStrategyConditions[0].ConditionCountry, ConditionEvent = new ViewModelConditionEvent() });
                 // The "+" row takes the last expert and terminal and the first action type. All
                 // three lists must be non-empty, or indexing throws.
                 newMultiStrategy.MultiStrategyActions.Add(new ViewModelActions() { ActionID = -1, ActionExpert = model.ItemsExperts[model.ItemsExperts.Count - 1], ActionTerminal = model.ItemsTerminals[model.ItemsTerminals.Count - 1], ActionType = model.ItemsActionTypes[0], ActionLastRow = true });
@@ -209,6 +212,9 @@ namespace MacroTrader
                 this.dg_instruments.IsReadOnly = multistrategy.MultiStrategyEnabled;
                 this.btn_actionloadmultistrategy.DataContext = multistrategy;
                 this.btn_actionunloadmultistrategy.DataContext = multistrategy;
+                // The grids show the new strategy before the combo lists are replaced, so the
+                // previous strategy's conditions are never matched against the new lists.
+                UpdateView(false);
                 // The event list is limited to the country of the first condition. It shows all
                 // events when the strategy has no conditions.
                 this.cmb_events.ItemsSource = model.ItemsConditionEvents.FindAll(
@@ -225,7 +231,6 @@ namespace MacroTrader
                     {
                         return true;
                     });
-                UpdateView(false);
 
                 // With at most one row, the row is only the "+" entry, so the bulk-action toolbar
                 // is hidden; a strategy with rows shows it again.
@@ -400,8 +405,45 @@ namespace MacroTrader
             }
         }
 
+        /// <summary>
+        /// Adds a real condition before the "+" row. A new one starts like the first condition of
+        /// a new strategy (first country, empty event); a duplicate copies country and event.
+        /// </summary>
+        private void AddCondition(ViewModelConditions oldCondition)
+        {
+            if (model.ItemsSelectedMultiStrategy == null)
+            {
+                Global.PushError("Auto-Trading not selected");
+                return;
+            }
+
+            ViewModelConditions newCondition = new ViewModelConditions();
+            newCondition.ConditionID = Global.GetRandom();
+            if (oldCondition == null)
+            {
+                newCondition.ConditionCountry = (model.ItemsConditionCountries.Count > 0 ? model.ItemsConditionCountries[0] : new ViewModelConditionCountry());
+                newCondition.ConditionEvent = new ViewModelConditionEvent();
+            }
+            else
+            {
+                newCondition.ConditionCountry = oldCondition.ConditionCountry;
+                newCondition.ConditionEvent = oldCondition.ConditionEvent;
+            }
+            this.model.ItemsSelectedMultiStrategy.AddConditions(newCondition);
+            this.tbst_conditions.Visibility = Visibility.Visible;
+        }
+
         private void Button_ClickAddCondition(object sender, RoutedEventArgs e)
         {
+            // Adding is refused while the selected strategy is enabled.
+            if (model.ItemsSelectedMultiStrategy != null)
+            {
+                if (model.ItemsSelectedMultiStrategy.MultiStrategyEnabled)
+                { return; }
+            }
+
+            AddCondition(null);
+            UpdateView(true);
         }
 
         private void checkall_conditions_Click(object sender, RoutedEventArgs e)
@@ -429,12 +471,37 @@ namespace MacroTrader
 
         private void BtnDuplicateSelectedConditions_Click(object sender, RoutedEventArgs e)
         {
-
+            if (App.rockyModel.mainModel.ItemsSelectedMultiStrategy == null)
+            { return; }
+            int iMulti = model.ItemsSelectedMultiStrategy.MultiStrategyConditions.Count;
+            for (int i = 0; i < iMulti; i++)
+            {
+                if (model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i].ConditionID != -1)
+                {
+                    if (model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i].IsSelected)
+                    {
+                        this.AddCondition(model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i]);
+                    }
+                }
+            }
+            UpdateView(true);
         }
 
         private void BtnDeleteSelectedConditions_Click(object sender, RoutedEventArgs e)
         {
-
+            if (App.rockyModel.mainModel.ItemsSelectedMultiStrategy == null)
+            { return; }
+            for (int i = 0; i < model.ItemsSelectedMultiStrategy.MultiStrategyConditions.Count; i++)
+            {
+                if (model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i].IsSelected)
+                {
+                    if (model.ItemsSelectedMultiStrategy.RemoveCondition(model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i]))
+                    {
+                        i--;
+                    }
+                }
+            }
+            UpdateView(true);
         }
         #endregion
 
@@ -519,6 +586,7 @@ namespace MacroTrader
                 newAction.ActionParams = oldAction.CloneParams();
             }
             this.model.ItemsSelectedMultiStrategy.AddActions(newAction);
+            this.tbst_actions.Visibility = Visibility.Visible;
         }
 
         private void dg_actions_SelectedCellsChanged(object sender, SelectedCellsChangedEventArgs e)

@@ -56,12 +56,26 @@ namespace MacroTrader.Domain
         }
     }
 
+    /// <summary>
+    /// Each news download and config load makes new objects, so a country equals another of the
+    /// same name; the grid's combo finds a condition's country among them by it.
+    /// </summary>
     public class ViewModelConditionCountry : ViewModelConditionField
     {
+        public override bool Equals(object obj)
+        {
+            return obj is ViewModelConditionCountry other && other.Name == Name;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Name);
+        }
     }
 
     /// <summary>
-    /// An event of the feed's summary, with the country it belongs to.
+    /// An event of the feed's summary, with the country it belongs to. It equals another of the
+    /// same name and country.
     /// </summary>
     public class ViewModelConditionEvent : ViewModelConditionField
     {
@@ -78,6 +92,16 @@ namespace MacroTrader.Domain
                     this._field_country = value;
                 }
             }
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is ViewModelConditionEvent other && other.Name == Name && other.Country == Country;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Name, Country);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace MacroTrader.Domain
     /// <summary>
     /// One auto-trading rule: while enabled, each news event that meets its conditions gets a
     /// strategy for each of its actions. MultiStrategyUpdated is the time of the last event checked.
-    /// The last action is the "+" row (ID -1).
+    /// The last action and the last condition are the "+" rows (ID -1).
     /// </summary>
     public class ViewModelMultiStrategies : INotifyPropertyChanged
     {
@@ -137,6 +137,26 @@ namespace MacroTrader.Domain
         {
             int nIndex = MultiStrategyActions.FindIndex(x => x.ActionLastRow);
             MultiStrategyActions.Insert(nIndex < 0 ? MultiStrategyActions.Count : nIndex, action);
+        }
+
+        /// <summary>
+        /// New conditions go before the "+" row.
+        /// </summary>
+        public void AddConditions(ViewModelConditions condition)
+        {
+            int nIndex = MultiStrategyConditions.FindIndex(x => x.ConditionID == -1);
+            MultiStrategyConditions.Insert(nIndex < 0 ? MultiStrategyConditions.Count : nIndex, condition);
+        }
+
+        /// <summary>
+        /// The "+" row is never removed.
+        /// </summary>
+        public bool RemoveCondition(ViewModelConditions condition)
+        {
+            if (condition.ConditionID == -1 || !MultiStrategyConditions.Remove(condition)) return false;
+            condition.IsSelected = false;
+            if (ItemsSelectedCondition == condition) ItemsSelectedCondition = null;
+            return true;
         }
 
         /// <summary>
