@@ -28,7 +28,8 @@ namespace IWshRuntimeLibrary
 
         public object CreateShortcut(string sPath)
         {
-            return new WshShortcut(sPath, _shell == null ? null : _shell.CreateShortcut(sPath));
+            object link = _shell == null ? null : _shell.CreateShortcut(sPath);
+            return new WshShortcut(sPath, link);
         }
     }
 

@@ -150,8 +150,8 @@ namespace MacroTrader
         /// <summary>
         /// With oldStrategy null, this creates a disabled strategy holding one condition, the
         /// conditions' "+" row and the actions' "+" row, which is marked ActionLastRow; both have
-        /// ID -1. Otherwise it copies the name and
-        /// clones the actions and conditions of oldStrategy. The new ID is random in both cases.
+        /// ID -1. Otherwise it copies the name and clones the actions and conditions of oldStrategy.
+        /// The new ID is random in both cases.
         /// </summary>
         private void AddMultiStrategy(ViewModelMultiStrategies oldStrategy)
         {
