@@ -1,6 +1,6 @@
 // Stand-in for the news feed MacroTrader downloads its events from (001 SheetStrategies
-// Button_DownloadEvents), which cannot be had here. A plain HTTP server: /api/events?week_shift=N
-// answers the events of the week N weeks from now as a JSON array and a newline, /summary_events the
+// Button_DownloadEvents), which cannot be had here. An HTTPS server with a certificate of its own
+// for the program's two feed hosts: /api/events?week_shift=N answers the events of the week N weeks from now as a JSON array and a newline, /summary_events the
 // distinct events. The events come from a data file of weekly events (weekday and US Eastern time)
 // laid on the requested week.
 using System;
@@ -9,7 +9,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -26,11 +30,38 @@ namespace MacroTraderServer
         private static readonly string[] sFields = { "ID", "report_id", "name", "country", "trigger1", "trigger2", "trigger3", "trigger1_percent", "trigger2_percent", "trigger3_percent", "alt_trigger1", "alt_trigger2", "alt_trigger3", "alt_trigger1_percent", "alt_trigger2_percent", "alt_trigger3_percent", "datetime", "time", "date", "date2", "day_of_week", "date_count", "deviation", "signal_send", "hide", "auto_hide", "need_record", "prior", "actual", "fcast", "modif", "risk", "performance", "instrument_id" };
 
         private readonly string _eventsFile;
+        private readonly X509Certificate2 _certificate;
 
-        public NewsFeed(IPAddress address, int nPort, string sEventsFile)
+        public NewsFeed(IPAddress address, int nPort, string sEventsFile, X509Certificate2 certificate)
             : base(address, nPort)
         {
             _eventsFile = sEventsFile;
+            _certificate = certificate;
+        }
+
+        /// <summary>
+        /// The first start makes a self-signed certificate for reports. and charts.newsfeed.example
+        /// and keeps it (sPfxFile), with its public part beside it as a .cer file to be trusted.
+        /// </summary>
+        public static X509Certificate2 LoadOrCreateCertificate(string sPfxFile)
+        {
+            if (!File.Exists(sPfxFile))
+            {
+                using (RSA rsa = RSA.Create(2048))
+                {
+                    CertificateRequest request = new CertificateRequest("CN=newsfeed.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+                    names.AddDnsName("reports.newsfeed.example");
+                    names.AddDnsName("charts.newsfeed.example");
+                    request.CertificateExtensions.Add(names.Build());
+                    using (X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5)))
+                    {
+                        File.WriteAllBytes(sPfxFile, created.Export(X509ContentType.Pfx));
+                        File.WriteAllBytes(Path.ChangeExtension(sPfxFile, ".cer"), created.Export(X509ContentType.Cert));
+                    }
+                }
+            }
+            return X509CertificateLoader.LoadPkcs12FromFile(sPfxFile, null);
         }
 
         protected override async Task Serve(TcpClient client)
@@ -39,7 +70,9 @@ namespace MacroTraderServer
             {
                 try
                 {
-                    StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                    SslStream stream = new SslStream(client.GetStream());
+                    await stream.AuthenticateAsServerAsync(_certificate);
+                    StreamReader reader = new StreamReader(stream, Encoding.ASCII);
                     string[] sRequest = (await reader.ReadLineAsync() ?? "").Split(' ');
                     while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
 
@@ -57,11 +90,10 @@ namespace MacroTraderServer
 
                     byte[] body = Encoding.UTF8.GetBytes(sBody);
                     byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + sStatus + "\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                    NetworkStream stream = client.GetStream();
                     await stream.WriteAsync(head, 0, head.Length);
                     await stream.WriteAsync(body, 0, body.Length);
                 }
-                catch (Exception e) when (e is IOException || e is FormatException)
+                catch (Exception e) when (e is IOException || e is FormatException || e is AuthenticationException)
                 {
                     Console.WriteLine("news request dropped: " + e.Message);
                 }

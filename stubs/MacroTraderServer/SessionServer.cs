@@ -49,8 +49,7 @@ namespace MacroTraderServer
                             sb.Remove(0, nEnd + 5);
                             JObject reply = Answer(request, sSessionId);
                             if (reply == null) continue;
-                            // The client decodes what it receives as ASCII.
-                            byte[] bytes = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(reply, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii }) + "<EOF>");
+                            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply) + "<EOF>");
                             await stream.WriteAsync(bytes, 0, bytes.Length);
                             if ((string)reply["protocol"] == "disconnect_res") return;
                         }

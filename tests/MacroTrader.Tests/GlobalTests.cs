@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using JalsaTra;
 using Xunit;
 
@@ -61,6 +63,39 @@ namespace MacroTrader.Tests
             Assert.Empty(Directory.GetDirectories(Path.Combine(sRoot, "flat")));
             Assert.False(Global.CopyDirTo(Path.Combine(sRoot, "missing"), Path.Combine(sRoot, "none"), true, true));
             Assert.False(Directory.Exists(Path.Combine(sRoot, "none")));
+
+            // A file of a subfolder that is already there, with no overwrite, fails the whole copy.
+            Directory.CreateDirectory(Path.Combine(sRoot, "mirror2", "news"));
+            File.WriteAllText(Path.Combine(sRoot, "mirror2", "news", "b.mx4"), "old");
+            Directory.CreateDirectory(Path.Combine(sRoot, "flat2"));
+            File.WriteAllText(Path.Combine(sRoot, "flat2", "c.mx4"), "old");
+            Assert.False(Global.CopyDirTo(sSource, Path.Combine(sRoot, "mirror2"), true, false));
+            Assert.False(Global.CopyDirFilesTo(sSource, Path.Combine(sRoot, "flat2"), true, false));
+        }
+
+        [Fact]
+        public void CloseEndsTheFirstTerminalOfItsPathAndSkipsProcessesItCannotRead()
+        {
+            string sFolder = Path.Combine(TestFolders.NewFolder(), "terminal.exe");
+            Directory.CreateDirectory(sFolder);
+            string sTerminal = Path.Combine(sFolder, "terminal");
+            File.Copy("/bin/sleep", sTerminal);
+            // A "terminal" that has ended but was never reaped: its program can't be read.
+            Process zombie = Process.Start("/bin/bash", new[] { "-c", "\"$0\" 0 & exec sleep 60", sTerminal });
+            Process[] terminals = { Process.Start(sTerminal, "60"), Process.Start(sTerminal, "60"), zombie };
+            try
+            {
+                Thread.Sleep(500);
+                Assert.Equal(2, Global.GetProcessCountCustom(sTerminal));
+                Thread close = new Thread(() => Global.TerminateProcessCustom(sTerminal, true, "")) { IsBackground = true };
+                close.Start();
+                Assert.True(close.Join(TimeSpan.FromSeconds(10)));
+                Assert.Equal(1, Global.GetProcessCountCustom(sTerminal));
+            }
+            finally
+            {
+                foreach (Process process in terminals) process.Kill();
+            }
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using MacroTraderServer;
 using Newtonsoft.Json.Linq;
 using TelteVio;
@@ -45,10 +46,19 @@ namespace MacroTrader.Tests
         [Fact]
         public void SessionOpensSignsInAndCloses()
         {
-            SessionServer server = new SessionServer(IPAddress.Loopback, 0, Path.Combine(AppContext.BaseDirectory, "users.txt"));
-            server.Start();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int nPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             BlockingCollection<JObject> events = new BlockingCollection<JObject>();
-            ObterexAsyncClientTcp client = Connect(server.Port, events);
+            ObterexAsyncClientTcp client = Connect(nPort, events);
+
+            // With no server yet, the failed connect is reported once and retried later, when it
+            // finds the server.
+            Assert.Equal("close", (string)Next(events)["event"]);
+            Assert.False(events.TryTake(out _, TimeSpan.FromSeconds(1)));
+            SessionServer server = new SessionServer(IPAddress.Loopback, nPort, Path.Combine(AppContext.BaseDirectory, "users.txt"));
+            server.Start();
 
             JObject open = Next(events);
             Assert.Equal("open", (string)open["event"]);
@@ -98,6 +108,14 @@ namespace MacroTrader.Tests
 
                 Assert.Equal(2, (int)NextMessage(events)["n"]);
                 Assert.False(events.TryTake(out _, TimeSpan.FromMilliseconds(300)));
+
+                // Text is UTF8, even with a character split between two reads.
+                byte[] utf8 = Encoding.UTF8.GetBytes("{\"protocol\":\"news\",\"name\":\"Z\u00fcrich \u20ac\"}<EOF>");
+                int nSplit = Array.IndexOf(utf8, (byte)0xE2) + 1;
+                stream.Write(utf8, 0, nSplit);
+                Thread.Sleep(300);
+                stream.Write(utf8, nSplit, utf8.Length - nSplit);
+                Assert.Equal("Z\u00fcrich \u20ac", (string)NextMessage(events)["name"]);
             }
             listener.Stop();
         }

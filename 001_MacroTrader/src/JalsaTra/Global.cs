@@ -135,10 +135,9 @@ namespace JalsaTra
             // Only STRATEGY_RUN_NO can become "Scheduled". Every other code ignores dtScheduled.
             if(code == UserStatusCode.STRATEGY_RUN_NO)
             {
-                // Only the seconds component of the difference is tested. DateTime.MaxValue gives
-                // 0 and falls through to the normal "Unloaded" entry. A difference whose seconds
-                // part is nonzero produces "Scheduled".
-                if((dtScheduled - DateTime.MaxValue).Seconds != 0)
+                // DateTime.MaxValue means no load is scheduled and falls through to the normal
+                // "Unloaded" entry. Any other time produces "Scheduled".
+                if(dtScheduled != DateTime.MaxValue)
                 {
                     // This is built fresh on each call and carries the UNKNOWN code, so callers
                     // can't tell it from the fallback by code alone.
@@ -437,9 +436,8 @@ namespace JalsaTra
                     foreach (DirectoryInfo subdir in dirs)
                     {
                         string temppath = Path.Combine(destDirName, subdir.Name);
-                        // The recursive call's result is ignored. A failure inside a subfolder is
-                        // logged there, and this level still returns true.
-                        CopyDirTo(subdir.FullName, temppath, copySubDirs, overwrite);
+                        // A failure inside a subfolder is logged there and fails this level too.
+                        if (!CopyDirTo(subdir.FullName, temppath, copySubDirs, overwrite)) return false;
                     }
                 }
             }
@@ -495,7 +493,7 @@ namespace JalsaTra
                         // from different folders collide. With overwrite true, the one copied last
                         // wins.
                         string temppath = destDirName;
-                        CopyDirFilesTo(subdir.FullName, temppath, copySubDirs, overwrite);
+                        if (!CopyDirFilesTo(subdir.FullName, temppath, copySubDirs, overwrite)) return false;
                     }
                 }
             }
@@ -609,22 +607,24 @@ namespace JalsaTra
 
         /// <summary>
         /// Kills the processes matching the exact executable path. If bBreak is set, only the first
-        /// is killed. Then it blocks, polling every 50 ms, until none remain.
+        /// is killed. Then it blocks, polling every 50 ms, until those it killed have exited.
         /// </summary>
         public static void TerminateProcessCustom(string sFilename, bool bBreak, string sDescription)
         {
             var processlist = GetProcessByFilename(sFilename);
+            var killedlist = new List<Process>();
             foreach (var process in processlist)
             {
                 process.Kill();
+                killedlist.Add(process);
                 if(sDescription != "")
                     PushNotice("Terminating " + sDescription);
                 if (bBreak)
                     break;
             }
-            // The loop has no timeout. If bBreak left other instances running, or a process
-            // survives Kill, this never returns.
-            while (GetProcessCountCustom(sFilename) > 0)
+            // Instances that bBreak left running are not waited for, and a process that survives
+            // Kill is given up on after 10 seconds.
+            for (int i = 0; i < 200 && killedlist.Exists(x => !x.HasExited); i++)
                 Thread.Sleep(50);
         }
         public static int GetProcessCountCustom(string sFilename)
@@ -659,10 +659,8 @@ namespace JalsaTra
                         }
                         catch (Exception)
                         {
-                            // If any process can't be inspected, for example because access is
-                            // denied or it has already exited, the whole result is discarded and
-                            // the list comes back empty.
-                            return new List<Process>();
+                            // A process that can't be inspected, for example because access is
+                            // denied or it has already exited, is left out.
                         }
                     }
                 }
@@ -683,7 +681,6 @@ namespace JalsaTra
                         }
                         catch (Exception)
                         {
-                            return new List<Process>();
                         }
                     }
                 }
@@ -704,7 +701,6 @@ namespace JalsaTra
                         }
                         catch (Exception)
                         {
-                            return new List<Process>();
                         }
                     }
                 }

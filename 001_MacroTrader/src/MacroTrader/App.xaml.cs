@@ -130,9 +130,9 @@ namespace MacroTrader
                 // CRLF line breaks make the stack trace readable in Windows text editors.
                 sLog = sLog.Replace("\n", "\r\n");
 
-                // The file name stamps month, day, 12-hour hour, minute and second from
-                // Global.GetEstTime(), with no year.
-                string sPath = Global.GetMTProfileFolder() + AppLogPrefix + "\\Critical_" + Global.GetEstTime().ToString("MMddhhmmss") + ".txt";
+                // The file name stamps year, month, day, 24-hour hour, minute and second from
+                // Global.GetEstTime().
+                string sPath = Global.GetMTProfileFolder() + AppLogPrefix + "\\Critical_" + Global.GetEstTime().ToString("yyyyMMddHHmmss") + ".txt";
                 File.WriteAllText(sPath, sLog);
 
                 // Opens the log file with whatever program the shell associates with .txt.

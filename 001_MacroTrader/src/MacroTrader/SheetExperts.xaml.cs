@@ -140,9 +140,8 @@ namespace MacroTrader
 
                     if (words.Length > 1)
                     {
-                        // Any colon-separated key with fewer than five fields throws at words[4];
-                        // the outer catch then clears every parameter of this expert rather than
-                        // skipping the one key.
+                        // A colon-separated key with fewer than five fields is skipped.
+                        if (words.Length < 5) continue;
                         if (words[4] != "")
                             words[4] = words[4].Replace("\\n", Environment.NewLine);
 
@@ -358,12 +357,12 @@ namespace MacroTrader
                     ViewModelStrategies strategy = App.rockyModel.mainModel.ItemsStrategies[i];
                     if (strategy.StrategyExpert.ExpertID == App.rockyModel.mainModel.ItemsSelectedExperts.ExpertID)
                     {
-                        for (int j = 0; j < strategy.StrategyParams.Count; j++)
+                        for (int j = 0; j < strategy.StrategyParams.Count && j < App.rockyModel.mainModel.ItemsSelectedExperts.ExpertParams.Count; j++)
                         {
                             // Assumes each strategy's StrategyParams line up index for index with
                             // the selected expert's ExpertParams, so parameter j of the strategy
-                            // takes its mandatory flag from parameter j of the expert; a strategy
-                            // with more params than the expert throws here.
+                            // takes its mandatory flag from parameter j of the expert; params past
+                            // the end of the shorter list keep their flag.
                             strategy.StrategyParams[j].ParamMandatory = App.rockyModel.mainModel.ItemsSelectedExperts.ExpertParams[j].IsSelected;
                         }
                     }

@@ -294,15 +294,15 @@ namespace MacroTrader
                 bool bSend = e.EditAction == DataGridEditAction.Commit && (e.EditingElement as TextBox)?.Text != "Editing";
                 ViewModelPositions edited = (ViewModelPositions)e.Row.DataContext;
                 // Copies the typed text back to the row, replacing the "Editing" placeholder set
-                // when the edit began.
+                // when the edit began; a cancelled edit puts the terminal's value back.
                 if (e.Column.SortMemberPath == "PositionTakeProfit")
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = ((TextBox)e.EditingElement).Text;
+                    ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionTakeProfitReal;
                     if (bSend && edited.PositionTakeProfit != edited.PositionTakeProfitReal) ModifyPositionTPSL(edited, edited.PositionStopLossReal, edited.PositionTakeProfit);
                 }
                 else if( e.Column.SortMemberPath == "PositionStopLoss" )
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = ((TextBox)e.EditingElement).Text;
+                    ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionStopLossReal;
                     if (bSend && edited.PositionStopLoss != edited.PositionStopLossReal) ModifyPositionTPSL(edited, edited.PositionStopLoss, edited.PositionTakeProfitReal);
                 }
             }

@@ -754,7 +754,7 @@ namespace MacroTrader
                 {
                     ViewModelStrategies strategy = _model.ItemsStrategies[i];
                     if (strategy.StrategyID == -1) continue;
-                    if ((strategy.StrategyScheduled - DateTime.MaxValue).Seconds != 0 && strategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_NO
+                    if (strategy.StrategyScheduled != DateTime.MaxValue && strategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_NO
                         && DateTime.Now >= strategy.StrategyScheduled)
                    {
                         LoadStrategy(strategy);
@@ -835,11 +835,14 @@ namespace MacroTrader
                 if (ms.MultiStrategyID == -1) continue;
                 if (ms.MultiStrategyEnabled)
                 {
+                    // News up to the time handled by the last check are old; news sharing a time
+                    // are all handled in this one.
+                    var sUpdated = ms.MultiStrategyUpdated;
                     for (var j = 0; j < _model.ItemsNews.Count; j++)
                     {
                         ViewModelNews news = _model.ItemsNews[j];
                         if (news.EvtParent) continue; //parent
-                        if (ms.MultiStrategyUpdated != "" && String.Compare(ms.MultiStrategyUpdated,news.EvtDatetime)>=0) continue; //old
+                        if (sUpdated != "" && String.Compare(sUpdated,news.EvtDatetime)>=0) continue; //old
                         ms.MultiStrategyUpdated = news.EvtDatetime;
 
                         bool bOk = true;
@@ -1053,14 +1056,16 @@ namespace MacroTrader
                 try
                 {
                     var wc = new WebClient();
-                    var result = wc.DownloadString("http://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=0&triggers=1");
-                    var result1 = wc.DownloadString("http://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=-1&triggers=1");
+                    var result = wc.DownloadString("https://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=0&triggers=1");
+                    var result1 = wc.DownloadString("https://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=-1&triggers=1");
+                    // An empty answer fails like a broken one, so the button and the condition events
+                    // below are still seen to.
                     if (result.Length < 3 || result1.Length<3)
-                        return;
+                        throw new InvalidDataException("No news events");
 
                     JArray events = JsonConvert.DeserializeObject<JArray>(result.Substring(0, result.Length - 2) + "," + result1.Substring(1, result1.Length - 1));
 
-                    if (events.Count <= 0) return;
+                    if (events.Count <= 0) throw new InvalidDataException("No news events");
                     _model.ItemsNews.RemoveAll(x => true);
 
                     //sort by time
@@ -1199,7 +1204,7 @@ namespace MacroTrader
                 try
                 {
                     var wc = new WebClient();
-                    var result = wc.DownloadString("http://charts.newsfeed.example/summary_events");
+                    var result = wc.DownloadString("https://charts.newsfeed.example/summary_events");
                     if (result.Length < 3)
                         return;
 
@@ -1809,12 +1814,12 @@ namespace MacroTrader
                 ViewModelPositions edited = (ViewModelPositions)e.Row.DataContext;
                 if (e.Column.SortMemberPath == "PositionTakeProfit")
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = ((TextBox)e.EditingElement).Text;
+                    ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionTakeProfitReal;
                     if (bSend && edited.PositionTakeProfit != edited.PositionTakeProfitReal) ModifyPositionTPSL(edited, edited.PositionStopLossReal, edited.PositionTakeProfit);
                 }
                 else if (e.Column.SortMemberPath == "PositionStopLoss")
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = ((TextBox)e.EditingElement).Text;
+                    ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionStopLossReal;
                     if (bSend && edited.PositionStopLoss != edited.PositionStopLossReal) ModifyPositionTPSL(edited, edited.PositionStopLoss, edited.PositionTakeProfitReal);
                 }
             }

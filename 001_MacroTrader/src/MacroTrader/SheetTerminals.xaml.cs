@@ -123,7 +123,7 @@ namespace MacroTrader
                 // A filter row named "0" with empty values is put at index 0 when none is there
                 // yet. UpdateView hides rows with InstrumentFilter set, so it never shows in the
                 // grid.
-                if (!terminal.TerminalInstruments[0].InstrumentFilter) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "0", InstrumentPipV = "", InstrumentSpread = "", InstrumentMargin = "", InstrumentMinPos = "", InstrumentDigits = "", InstrumentFilter = true }, 0, false);
+                if (terminal.TerminalInstruments.Count == 0 || !terminal.TerminalInstruments[0].InstrumentFilter) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = "0", InstrumentPipV = "", InstrumentSpread = "", InstrumentMargin = "", InstrumentMinPos = "", InstrumentDigits = "", InstrumentFilter = true }, 0, false);
             }
             catch (Exception ex)
             {
@@ -402,7 +402,7 @@ namespace MacroTrader
                                                 if ((fi2.Exists && !fi3.Exists) || (fi2.Length != fi3.Length))
                                                 {
                                                     string symbolFile = "";
-                                                    using (FileStream fs = new FileStream(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc", FileMode.Open))
+                                                    using (FileStream fs = new FileStream(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                                     using (BinaryReader binReader = new BinaryReader(fs))
                                                     {
                                                         // The header bytes before the name are skipped. The

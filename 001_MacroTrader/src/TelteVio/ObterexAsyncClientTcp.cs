@@ -21,6 +21,10 @@ namespace TelteVio
         public const int BufferSize = 1024;
         public string sendbuffer = "";
         public byte[] buffer = new byte[BufferSize];
+        /// <summary>
+        /// Keeps the bytes of a character split between two reads until the rest arrives.
+        /// </summary>
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public string sessionId = "NA";
         /// <summary>
@@ -122,7 +126,8 @@ namespace TelteVio
                     _serverIp = serverIp;
                     _serverPort = serverPort;
                     //---------------------------------------------------
-                    IPAddress[] adrList = Dns.GetHostEntry(serverIp.Trim()).AddressList;
+                    // The socket is IPv4, so only the host's IPv4 addresses can be connected.
+                    IPAddress[] adrList = Array.FindAll(Dns.GetHostEntry(serverIp.Trim()).AddressList, x => x.AddressFamily == AddressFamily.InterNetwork);
                     if (adrList.Length < 1)
                     {
                         return false;
@@ -254,11 +259,14 @@ namespace TelteVio
             try
             {
                 // When the connect failed, the client reports a close, replaces the socket and
-                // retries at once. This repeats for as long as connects keep failing.
+                // retries five seconds later, counting as pending until then. This repeats for as
+                // long as connects keep failing.
                 if (!clientInfo.clientSocket.Connected)
                 {
                     NotifyParent("close", "Disconnected code(1)", "0", "");
+                    clientInfo.clientSocket.Close();
                     clientInfo.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    Thread.Sleep(5000);
                     _bConnectRun = false;
                     ConnectToServer(_serverIp, _serverPort);
                     return;
@@ -333,9 +341,9 @@ namespace TelteVio
 
                 if (read > 0)
                 {
-                    // Incoming bytes are decoded as ASCII although sends use UTF8, so text outside
-                    // ASCII does not come back as it was sent.
-                    clientInfo.sb.Append(Encoding.ASCII.GetString(clientInfo.buffer, 0, read));
+                    // Incoming bytes are UTF8, as sends are.
+                    char[] chars = new char[clientInfo.decoder.GetCharCount(clientInfo.buffer, 0, read)];
+                    clientInfo.sb.Append(chars, 0, clientInfo.decoder.GetChars(clientInfo.buffer, 0, read, chars, 0));
 
                     // One read can hold several messages or only part of one. Each complete
                     // message up to <EOF> is handled, and any remainder waits for the next read.

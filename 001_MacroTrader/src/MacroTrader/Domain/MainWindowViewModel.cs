@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MacroTrader.Domain
 {
@@ -295,7 +297,10 @@ namespace MacroTrader.Domain
             }
         }
 
-        [Persist("loginPassword", Ignore = false)]
+        /// <summary>
+        /// The remembered password in memory; the config keeps it only as loginPasswordProtected.
+        /// </summary>
+        [Persist("loginPassword", Ignore = true)]
         public string loginPassword
         {
             get
@@ -309,6 +314,31 @@ namespace MacroTrader.Domain
 
                 _login_password = value;
                 OnPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// loginPassword encrypted for the Windows user (DPAPI). A value this user can't decrypt,
+        /// such as one from another user's config, reads as no password.
+        /// </summary>
+        [Persist("loginPasswordProtected", Ignore = false)]
+        public string loginPasswordProtected
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(_login_password)) return "";
+                return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(_login_password), null, DataProtectionScope.CurrentUser));
+            }
+            set
+            {
+                try
+                {
+                    _login_password = string.IsNullOrEmpty(value) ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception)
+                {
+                    _login_password = "";
+                }
             }
         }
 
@@ -897,7 +927,7 @@ namespace MacroTrader.Domain
 
             newMultiStrategy.IsSelected = false;
             ItemsMultiStrategies.Remove(newMultiStrategy);
-            OnPropertyChanged("ItemsStrategies");
+            OnPropertyChanged("ItemsMultiStrategies");
             // bNotice false removes silently. The placeholder never gets a notice.
             if (newMultiStrategy.MultiStrategyID != -1 && bNotice)
                 Global.PushNotice("Auto-Trading removed " + newMultiStrategy.MultiStrategyName);

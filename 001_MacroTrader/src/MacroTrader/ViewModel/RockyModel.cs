@@ -258,6 +258,8 @@ namespace MacroTrader.ViewModel
 
         /// <summary>
         /// Returns null on any read or cast failure; the constructor then builds the default model.
+        /// A config that exists but can't be read is first copied aside (".bak"), so the next save
+        /// doesn't lose it.
         /// </summary>
         public MainWindowViewModel LoadConfigFile()
         {
@@ -272,6 +274,8 @@ namespace MacroTrader.ViewModel
             {
                 String t1 = e.StackTrace;
                 String t2 = e.Message;
+                if (Global.CheckIfFileExists(App.AppConfig))
+                    Global.CopyFileTo(App.AppConfig, App.AppConfig + ".bak", true);
             }
             return null;
         }
