@@ -103,7 +103,8 @@ namespace MacroTrader
 
         private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            // Task exceptions are marked observed without being logged or shown.
+            // Task exceptions go to the log and are marked observed, with no crash dialog.
+            quariRiager.WriteException(e.Exception.Message, e.Exception.StackTrace, 100);
             e.SetObserved();
         }
 

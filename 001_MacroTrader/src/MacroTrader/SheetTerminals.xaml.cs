@@ -925,11 +925,13 @@ namespace MacroTrader
         {
             for (int i = 0; i < model.ItemsTerminals.Count; i++)
             {
-                // The batch emergency checks only the install status. The single Emergency button
-                // checks TERMINAL_MM_RUN_YES instead.
+                // Of the selected installed terminals, those whose robot is not running get the
+                // single Emergency button's error instead.
                 if (model.ItemsTerminals[i].TerminalID != -1 && model.ItemsTerminals[i].IsSelected && model.ItemsTerminals[i].TerminalStatusInstall == JalsaTra.UserStatusCode.TERMINAL_INSTALLED_YES)
                 {
-                    CallEmergency(model.ItemsTerminals[i]);
+                    if (model.ItemsTerminals[i].TerminalStatusCode != JalsaTra.UserStatusCode.TERMINAL_MM_RUN_YES)
+                        JalsaTra.Global.PushError("MacroTraderEA not loaded - [" + model.ItemsTerminals[i].TerminalName + "]");
+                    else CallEmergency(model.ItemsTerminals[i]);
                 }
             }
         }

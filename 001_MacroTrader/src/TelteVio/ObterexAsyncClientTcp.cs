@@ -130,6 +130,7 @@ namespace TelteVio
                     IPAddress[] adrList = Array.FindAll(Dns.GetHostEntry(serverIp.Trim()).AddressList, x => x.AddressFamily == AddressFamily.InterNetwork);
                     if (adrList.Length < 1)
                     {
+                        _bConnectRun = false;
                         return false;
                     }
 
@@ -146,8 +147,9 @@ namespace TelteVio
             catch (Exception e)
             {
                 CallbackWriteException(e.Message, e.StackTrace, 1);
-                // A socket whose connect failed cannot be reused, so a fresh socket is created for
-                // the next attempt.
+                // A socket whose connect failed cannot be reused, so it is closed and a fresh socket
+                // is created for the next attempt.
+                clientInfo.clientSocket.Close();
                 clientInfo.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 _bConnectRun = false;
             }
@@ -403,6 +405,11 @@ namespace TelteVio
                         handler.BeginReceive(clientInfo.buffer, 0, ClientInfoTcp.BufferSize, 0, new AsyncCallback(CallbackReceive), clientInfo);
                     }
 
+                }
+                else
+                {
+                    // The server closed the connection; the disconnect reports the close.
+                    DisconnectFromServer();
                 }
             }
             catch (Exception e)
