@@ -13,9 +13,9 @@ namespace MacroTraderAgent
         public MainWindow()
         {
             // A zero timeout makes a second instance fail at once instead of waiting, and that
-            // instance closes itself.
+            // instance ends quietly before any window is shown.
             if (!App.mutex.WaitOne(System.TimeSpan.Zero, true)) // if two instances are attempted 
-            { this.Close(); }
+            { System.Environment.Exit(0); }
             InitializeComponent();
         }
 
