@@ -158,7 +158,7 @@ namespace WpfControlLibraryAlt
 					btn_absolute_price.Content = "Price";
 					btn_spikesize.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
 					btn_spikesize.ToolTip = "Use percent of spike sizes";
-					btn_spikesize.Content = "SpikeSize";
+					btn_spikesize.Content = "Spike Size";
 				}
 				else
 				{
@@ -279,7 +279,7 @@ namespace WpfControlLibraryAlt
 		}
 		/// <summary>
 		/// Both the Price and the Spike Size buttons use this handler, so a click on either one
-		/// swaps the mode.
+		/// swaps the mode; each raises its own event.
 		/// </summary>
 		private void btn_absolute_price_Click(object sender, RoutedEventArgs e)
 		{
@@ -288,7 +288,7 @@ namespace WpfControlLibraryAlt
 				gb_absolute = !gb_absolute;
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnAbsolute);
+				RoutedEventArgs args = new RoutedEventArgs(sender == btn_spikesize ? EvtBtnSpikeSize : EvtBtnAbsolute);
 				RaiseEvent(args);
 			}
 			catch (Exception)
