@@ -5,6 +5,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace TelteVio
@@ -268,9 +269,11 @@ namespace TelteVio
                     NotifyParent("close", "Disconnected code(1)", "0", "");
                     clientInfo.clientSocket.Close();
                     clientInfo.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    Thread.Sleep(5000);
-                    _bConnectRun = false;
-                    ConnectToServer(_serverIp, _serverPort);
+                    Task.Delay(5000).ContinueWith(t =>
+                    {
+                        _bConnectRun = false;
+                        ConnectToServer(_serverIp, _serverPort);
+                    });
                     return;
                 }
 
