@@ -1,4 +1,4 @@
-// Stand-in for the news feed MacroTrader downloads its events from (001 SheetStrategies
+// Stand-in for the news feed MacroTrader downloads its events from (MacroTrader SheetStrategies
 // Button_DownloadEvents), which cannot be had here. An HTTPS server with a certificate of its own
 // for the program's two feed hosts: /api/events?week_shift=N answers the events of the week N weeks
 // from now as a JSON array and a newline, /summary_events the distinct events. The events come from
