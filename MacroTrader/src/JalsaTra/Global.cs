@@ -312,7 +312,7 @@ namespace JalsaTra
             }
         }
 
-        // Get ApplciationStartupPath
+        // Get ApplicationStartupPath
         public static string GetRootPath()
         {
             // This is the application base directory and usually ends with a backslash.
@@ -749,8 +749,8 @@ namespace JalsaTra
             string handleName = "AdminEvent_"+strategy.StrategyID.ToString("X8");
             // This opens the event if it already exists or creates it otherwise. Auto-reset means
             // one waiting thread is released for each Set.
-            EventWaitHandle eveneHandle = new EventWaitHandle(false, EventResetMode.AutoReset, handleName);
-            eveneHandle.Set();
+            EventWaitHandle eventHandle = new EventWaitHandle(false, EventResetMode.AutoReset, handleName);
+            eventHandle.Set();
             
         }
         //Create Shortcut of Strategies scanner in Desktop

@@ -96,7 +96,7 @@ namespace MacroTrader
 
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            MyHandler(e.Exception.Message, e.Exception.StackTrace);
+            ReportCrash(e.Exception.Message, e.Exception.StackTrace);
             // Marking it handled keeps the application running after the crash log and dialog.
             e.Handled = true;
         }
@@ -110,7 +110,7 @@ namespace MacroTrader
 
         private void WinFormApplication_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
-            MyHandler(e.Exception.Message, e.Exception.StackTrace);
+            ReportCrash(e.Exception.Message, e.Exception.StackTrace);
         }
 
         private void CurrentDomain_FirstChanceException(object sender, FirstChanceExceptionEventArgs e)
@@ -118,9 +118,9 @@ namespace MacroTrader
         }
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            MyHandler(((Exception)e.ExceptionObject).Message, ((Exception)e.ExceptionObject).StackTrace);
+            ReportCrash(((Exception)e.ExceptionObject).Message, ((Exception)e.ExceptionObject).StackTrace);
         }
-        static void MyHandler(string sMessage, string sStackTrace)
+        static void ReportCrash(string sMessage, string sStackTrace)
         {
             //// log locally...
             try

@@ -236,7 +236,7 @@ namespace MacroTrader
             ClosePosition(position);
         }
 
-        private void Button_ClickClsoeAll(object sender, RoutedEventArgs e)
+        private void Button_ClickCloseAll(object sender, RoutedEventArgs e)
         {
             CloseAllPositions();
         }

@@ -865,18 +865,18 @@ namespace MacroTrader
                         if (bOk)
                         {
                             //check repeat
-                            var bOk2 = false;
+                            var bExist = false;
                             for (var k = 0; k < _model.ItemsStrategies.Count; k++)
                             {
                                 ViewModelStrategies strategy = _model.ItemsStrategies[k];
                                 if (strategy.StrategyID == -1) continue;
                                 if (strategy.StrategySourceId == ms.MultiStrategyID && strategy.StrategyNews.EvtID == news.EvtID)
                                 {
-                                    bOk2 = true;
+                                    bExist = true;
                                     break;
                                 }
                             }
-                            if (!bOk2)
+                            if (!bExist)
                             {
                                 //add strategy
                                 for (var k = 0; k < ms.MultiStrategyActions.Count; k++)
@@ -1057,13 +1057,13 @@ namespace MacroTrader
                 {
                     var wc = new WebClient();
                     var result = wc.DownloadString("https://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=0&triggers=1");
-                    var result1 = wc.DownloadString("https://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=-1&triggers=1");
+                    var resultLastWeek = wc.DownloadString("https://reports.newsfeed.example/api/events?show_hidden=false&sortByDateOrder=true&week_shift=-1&triggers=1");
                     // An empty answer fails like a broken one, so the button and the condition events
                     // below are still seen to.
-                    if (result.Length < 3 || result1.Length<3)
+                    if (result.Length < 3 || resultLastWeek.Length<3)
                         throw new InvalidDataException("No news events");
 
-                    JArray events = JsonConvert.DeserializeObject<JArray>(result.Substring(0, result.Length - 2) + "," + result1.Substring(1, result1.Length - 1));
+                    JArray events = JsonConvert.DeserializeObject<JArray>(result.Substring(0, result.Length - 2) + "," + resultLastWeek.Substring(1, resultLastWeek.Length - 1));
 
                     if (events.Count <= 0) throw new InvalidDataException("No news events");
                     _model.ItemsNews.RemoveAll(x => true);
@@ -1078,9 +1078,8 @@ namespace MacroTrader
                             var evt2 = events[j] as JObject;
                             if (String.Compare(evt1["datetime"].ToString(), evt2["datetime"].ToString()) > 0)
                             {
-                                var evt5 = events[j] as JObject;
                                 events[j] = events[i];
-                                events[i] = evt5;
+                                events[i] = evt2;
                             }
                         }
                     }
@@ -1105,7 +1104,7 @@ namespace MacroTrader
                         if (sCurDate != evt1["date"].ToString())
                         {
                             sCurDate = evt1["date"].ToString();
-                            var news1 = new ViewModelNews
+                            var newsParent = new ViewModelNews
                             {
                                 EvtID = evt1["ID"].ToString(),
                                 EvtReportID = evt1["report_id"].ToString(),
@@ -1144,9 +1143,9 @@ namespace MacroTrader
                                 EvtShowAll = false,
                                 EvtParent = true
                             };
-                            _model.ItemsNews.Add(news1);
+                            _model.ItemsNews.Add(newsParent);
                         }
-                        var news2 = new ViewModelNews
+                        var news = new ViewModelNews
                         {
                             EvtID = evt1["ID"].ToString(),
                             EvtReportID = evt1["report_id"].ToString(),
@@ -1185,7 +1184,7 @@ namespace MacroTrader
                             EvtShowAll = false,
                             EvtParent = false,
                         };
-                        _model.ItemsNews.Add(news2);
+                        _model.ItemsNews.Add(news);
                     }
                 }
                 catch (Exception e)
@@ -1215,12 +1214,12 @@ namespace MacroTrader
                     for (var i = 0; i < conditions.Count; i++)
                     {
                         var evt1 = conditions[i] as JObject;
-                        var news1 = new ViewModelConditionEvent
+                        var conditionEvent = new ViewModelConditionEvent
                         {
                             Name = evt1["event_name"].ToString(),
                             Country = evt1["country"].ToString(),
                         };
-                        _model.ItemsConditionEvents.Add(news1);
+                        _model.ItemsConditionEvents.Add(conditionEvent);
                     }
 
                     _model.ItemsConditionCountries.RemoveAll(x => true);
@@ -1238,11 +1237,11 @@ namespace MacroTrader
                         }
                         if (bFind == false)
                         {
-                            var news1 = new ViewModelConditionCountry
+                            var conditionCountry = new ViewModelConditionCountry
                             {
                                 Name = evt1["country"].ToString()
                             };
-                            _model.ItemsConditionCountries.Add(news1);
+                            _model.ItemsConditionCountries.Add(conditionCountry);
                         }
                     }
                 }
@@ -1766,7 +1765,7 @@ namespace MacroTrader
             ClosePosition(position);
         }
 
-        private void Button_ClickClsoeAll(object sender, RoutedEventArgs e)
+        private void Button_ClickCloseAll(object sender, RoutedEventArgs e)
         {
             CloseAllPositions();
         }
@@ -1814,12 +1813,12 @@ namespace MacroTrader
                 ViewModelPositions edited = (ViewModelPositions)e.Row.DataContext;
                 if (e.Column.SortMemberPath == "PositionTakeProfit")
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionTakeProfit = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionTakeProfitReal;
+                    edited.PositionTakeProfit = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionTakeProfitReal;
                     if (bSend && edited.PositionTakeProfit != edited.PositionTakeProfitReal) ModifyPositionTPSL(edited, edited.PositionStopLossReal, edited.PositionTakeProfit);
                 }
                 else if (e.Column.SortMemberPath == "PositionStopLoss")
                 {
-                    ((ViewModelPositions)e.Row.DataContext).PositionStopLoss = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionStopLossReal;
+                    edited.PositionStopLoss = e.EditAction == DataGridEditAction.Commit ? ((TextBox)e.EditingElement).Text : edited.PositionStopLossReal;
                     if (bSend && edited.PositionStopLoss != edited.PositionStopLossReal) ModifyPositionTPSL(edited, edited.PositionStopLoss, edited.PositionTakeProfitReal);
                 }
             }
@@ -1849,9 +1848,9 @@ namespace MacroTrader
                     {
                         _model.PushProtocol(new ProtocolInfo { sFilePath = terminal.TerminalDataPath + "MQL" + terminal.TerminalVersion + @"\Files\mseam\protocol.json", sContent = sCmd, sDescription = "Call emergency [" + terminal.TerminalName + "]" });
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
-                        Global.PushException(e2.Message, new System.Diagnostics.StackTrace(true).GetFrame(0).GetFileName(), new System.Diagnostics.StackTrace(true).GetFrame(0).GetFileLineNumber());
+                        Global.PushException(ex.Message, new System.Diagnostics.StackTrace(true).GetFrame(0).GetFileName(), new System.Diagnostics.StackTrace(true).GetFrame(0).GetFileLineNumber());
                     }
                 }
             }
@@ -1877,13 +1876,13 @@ namespace MacroTrader
             UpdateView(false);
         }
 
-        private void SelectRowDetails2(object sender, MouseButtonEventArgs e)
+        private void SelectRowDetailsInstruments(object sender, MouseButtonEventArgs e)
         {
             try
             {
                 var row = sender as DataGridRow;
                 if (row == null) return;
-                if (((ViewModelInstruments)(row.DataContext as ViewModelInstruments)).InstrumentFilter == false) return;
+                if ((row.DataContext as ViewModelInstruments).InstrumentFilter == false) return;
                 row.Focusable = true;
                 row.Focus();
                 TraversalRequest tRequest = new TraversalRequest(FocusNavigationDirection.Next);
@@ -1936,7 +1935,7 @@ namespace MacroTrader
             }
         }
 
-        private void dg_arams_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void dg_params_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
 
         }
@@ -1961,7 +1960,7 @@ namespace MacroTrader
                 po.ParamValue = "true";
         }
 
-        private void btn_def1_Click(object sender, RoutedEventArgs e)
+        private void btn_preset_Click(object sender, RoutedEventArgs e)
         {
             if (_model.ItemsSelectedStrategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_YES)
             {
@@ -1987,10 +1986,10 @@ namespace MacroTrader
         private void TextBox_GotFocus(object sender, RoutedEventArgs e)
         {
             var textBox = (System.Windows.Controls.TextBox)sender;
-            Dispatcher.BeginInvoke((Delegate)(new Action(() =>
+            Dispatcher.BeginInvoke(new Action(() =>
            {
-               ((System.Windows.Controls.TextBox)sender).SelectAll();
-           })));
+               textBox.SelectAll();
+           }));
         }
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {

@@ -54,13 +54,13 @@ namespace MacroTrader
 
         void LoadInstruments(ViewModelTerminals terminal)
         {
-            XmlNodeList symbolls;
+            XmlNodeList symbols;
             try
             {
                 try
                 {
                     // The file is produced inside the terminal's own data folder, under MQL4 or
-                    // MQL5 depending on TerminalVersion. If it is missing or unreadable, symbolls
+                    // MQL5 depending on TerminalVersion. If it is missing or unreadable, symbols
                     // stays null, the loop is skipped and existing instruments keep their last
                     // values.
                     string aux = terminal.TerminalDataPath + "MQL" + terminal.TerminalVersion.ToString() + "\\Files\\mseam\\SymbolList.xml";
@@ -68,13 +68,13 @@ namespace MacroTrader
                     {
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.Load(aux);
-                        symbolls = xmlDoc.GetElementsByTagName("Instrument");
+                        symbols = xmlDoc.GetElementsByTagName("Instrument");
                     }
-                    else symbolls = null;
+                    else symbols = null;
                 }
                 catch (Exception)
                 {
-                    symbolls = null;
+                    symbols = null;
                 }
 
                 // The instrument list is kept sorted by name, case-insensitive, and index 0 holds
@@ -89,18 +89,18 @@ namespace MacroTrader
 
                 // This is a merge walk over two sorted sequences: the file's symbols and the
                 // existing list. Each pass advances idxTTS by one slot.
-                for (int i = 0; symbolls != null && i < symbolls.Count; i++)
+                for (int i = 0; symbols != null && i < symbols.Count; i++)
                 {
                     idxTTS++;
                     // Entries missing any of the six attributes are skipped entirely. idxTTS has
                     // still been advanced for them.
-                    if ((symbolls[i].Attributes["symbol"] != null) && (symbolls[i].Attributes["pipv"] != null) && (symbolls[i].Attributes["spread"] != null) && (symbolls[i].Attributes["margin"] != null) && (symbolls[i].Attributes["minpos"] != null) && (symbolls[i].Attributes["digits"] != null))
+                    if ((symbols[i].Attributes["symbol"] != null) && (symbols[i].Attributes["pipv"] != null) && (symbols[i].Attributes["spread"] != null) && (symbols[i].Attributes["margin"] != null) && (symbols[i].Attributes["minpos"] != null) && (symbols[i].Attributes["digits"] != null))
                     {
                         // Symbols sorting after every existing entry are appended.
-                        if (bAllFalse || idxTTS >= terminal.TerminalInstruments.Count) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbolls[i].Attributes["symbol"].Value, InstrumentPipV = symbolls[i].Attributes["pipv"].Value, InstrumentSpread = symbolls[i].Attributes["spread"].Value, InstrumentMargin = symbolls[i].Attributes["margin"].Value, InstrumentMinPos = symbolls[i].Attributes["minpos"].Value, InstrumentDigits = symbolls[i].Attributes["digits"].Value }, idxTTS, false);
+                        if (bAllFalse || idxTTS >= terminal.TerminalInstruments.Count) terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbols[i].Attributes["symbol"].Value, InstrumentPipV = symbols[i].Attributes["pipv"].Value, InstrumentSpread = symbols[i].Attributes["spread"].Value, InstrumentMargin = symbols[i].Attributes["margin"].Value, InstrumentMinPos = symbols[i].Attributes["minpos"].Value, InstrumentDigits = symbols[i].Attributes["digits"].Value }, idxTTS, false);
                         else
                         {
-                            int comp = String.Compare(terminal.TerminalInstruments[idxTTS].InstrumentName, symbolls[i].Attributes["symbol"].Value, true);
+                            int comp = String.Compare(terminal.TerminalInstruments[idxTTS].InstrumentName, symbols[i].Attributes["symbol"].Value, true);
                             // The existing name sorts before the file's symbol. Stepping i back
                             // retries the same file symbol against the next existing entry on the
                             // next pass.
@@ -110,13 +110,13 @@ namespace MacroTrader
                                 // Same symbol, compared ignoring case. Only the values are
                                 // refreshed, so the entry keeps its selection state and its
                                 // position.
-                                terminal.TerminalInstruments[idxTTS].InstrumentPipV = symbolls[i].Attributes["pipv"].Value;
-                                terminal.TerminalInstruments[idxTTS].InstrumentSpread = symbolls[i].Attributes["spread"].Value;
-                                terminal.TerminalInstruments[idxTTS].InstrumentMargin = symbolls[i].Attributes["margin"].Value;
-                                terminal.TerminalInstruments[idxTTS].InstrumentMinPos = symbolls[i].Attributes["minpos"].Value;
-                                terminal.TerminalInstruments[idxTTS].InstrumentDigits = symbolls[i].Attributes["digits"].Value;
+                                terminal.TerminalInstruments[idxTTS].InstrumentPipV = symbols[i].Attributes["pipv"].Value;
+                                terminal.TerminalInstruments[idxTTS].InstrumentSpread = symbols[i].Attributes["spread"].Value;
+                                terminal.TerminalInstruments[idxTTS].InstrumentMargin = symbols[i].Attributes["margin"].Value;
+                                terminal.TerminalInstruments[idxTTS].InstrumentMinPos = symbols[i].Attributes["minpos"].Value;
+                                terminal.TerminalInstruments[idxTTS].InstrumentDigits = symbols[i].Attributes["digits"].Value;
                             }
-                            else terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbolls[i].Attributes["symbol"].Value, InstrumentPipV = symbolls[i].Attributes["pipv"].Value, InstrumentSpread = symbolls[i].Attributes["spread"].Value, InstrumentMargin = symbolls[i].Attributes["margin"].Value, InstrumentMinPos = symbolls[i].Attributes["minpos"].Value, InstrumentDigits = symbolls[i].Attributes["digits"].Value }, idxTTS, false); //Inserta
+                            else terminal.AddInstrumentAt(new ViewModelInstruments { InstrumentName = symbols[i].Attributes["symbol"].Value, InstrumentPipV = symbols[i].Attributes["pipv"].Value, InstrumentSpread = symbols[i].Attributes["spread"].Value, InstrumentMargin = symbols[i].Attributes["margin"].Value, InstrumentMinPos = symbols[i].Attributes["minpos"].Value, InstrumentDigits = symbols[i].Attributes["digits"].Value }, idxTTS, false); //Inserta
                         }
                     }
                 }
@@ -127,7 +127,7 @@ namespace MacroTrader
             }
             catch (Exception ex)
             {
-                symbolls = null;
+                symbols = null;
                 // Any failure in the merge is reported and the method returns, leaving the list as
                 // far as it got this tick.
                 JalsaTra.Global.PushException(ex.Message, new StackTrace(true).GetFrame(0).GetFileName(), new StackTrace(true).GetFrame(0).GetFileLineNumber());
@@ -281,48 +281,47 @@ namespace MacroTrader
             string filename = path;
             // Keeps only the file name. For example, "C:\MT\terminal.exe" gives "terminal.exe".
             filename = filename.Substring(filename.LastIndexOf("\\") + 1);
-            var ofdN = new ViewModelTerminals();            
-            ofdN.TerminalID = JalsaTra.Global.GetRandom();
+            var newTerminal = new ViewModelTerminals();            
+            newTerminal.TerminalID = JalsaTra.Global.GetRandom();
             // The ID is zero-padded to five digits. For example, 42 gives "MT-00042".
-            ofdN.TerminalName = "MT-" + ofdN.TerminalID.ToString("00000");
-            ofdN.TerminalFile = path;
+            newTerminal.TerminalName = "MT-" + newTerminal.TerminalID.ToString("00000");
+            newTerminal.TerminalFile = path;
             for (int i = 0; i < model.ItemsTerminals.Count; i++)
             {
                 // The same executable path may be added only once. The -1 row is ignored in this
                 // check.
-                if ((model.ItemsTerminals[i].TerminalID != -1) && (model.ItemsTerminals[i].TerminalFile == ofdN.TerminalFile))
+                if ((model.ItemsTerminals[i].TerminalID != -1) && (model.ItemsTerminals[i].TerminalFile == newTerminal.TerminalFile))
                 {
                     JalsaTra.Global.PushError("Terminal Already Added");
                     return;
                 }
             }
-            ofdN.TerminalBalance = "";
-            ofdN.TerminalEquity = "";
-            ofdN.TerminalLastRow = false;
+            newTerminal.TerminalBalance = "";
+            newTerminal.TerminalEquity = "";
+            newTerminal.TerminalLastRow = false;
             // Strips the file name and its backslash. For example, "C:\MT\terminal.exe" gives
             // "C:\MT".
-            ofdN.TerminalDataPath = path.Substring(0, path.Length - filename.Length - 1);
+            newTerminal.TerminalDataPath = path.Substring(0, path.Length - filename.Length - 1);
             // The data folder is located under the user's roaming MetaQuotes\Terminal folder,
             // named by the MD5 hash of the upper-cased install folder. Case changes in the path
             // therefore do not change the hash.
-            ofdN.TerminalDataPath = JalsaTra.Global.GetUserProfileFolder() + "\\AppData\\Roaming\\MetaQuotes\\Terminal\\" + JalsaTra.Global.CalculateMD5Hash(ofdN.TerminalDataPath.ToUpper()) + "\\";
-            if (!JalsaTra.Global.CheckIfDirExists(ofdN.TerminalDataPath))
+            newTerminal.TerminalDataPath = JalsaTra.Global.GetUserProfileFolder() + "\\AppData\\Roaming\\MetaQuotes\\Terminal\\" + JalsaTra.Global.CalculateMD5Hash(newTerminal.TerminalDataPath.ToUpper()) + "\\";
+            if (!JalsaTra.Global.CheckIfDirExists(newTerminal.TerminalDataPath))
             {
                 JalsaTra.Global.PushError("DataDirectory Not Found");
                 return;
             }
-            string auxx = "";
-            auxx = ofdN.TerminalDataPath + "history";
+            string sDir = newTerminal.TerminalDataPath + "history";
             // A "history" folder marks version 4 and a "bases" folder marks version 5.
-            // TerminalVersion staying 0 means neither was found. auxx is left pointing at
+            // TerminalVersion staying 0 means neither was found. sDir is left pointing at
             // whichever folder matched.
-            if (JalsaTra.Global.CheckIfDirExists(auxx)) ofdN.TerminalVersion = 4;
+            if (JalsaTra.Global.CheckIfDirExists(sDir)) newTerminal.TerminalVersion = 4;
             else
             {
-                auxx = ofdN.TerminalDataPath + "bases";
-                if (JalsaTra.Global.CheckIfDirExists(auxx)) ofdN.TerminalVersion = 5;
+                sDir = newTerminal.TerminalDataPath + "bases";
+                if (JalsaTra.Global.CheckIfDirExists(sDir)) newTerminal.TerminalVersion = 5;
             }
-            if (ofdN.TerminalVersion == 0)
+            if (newTerminal.TerminalVersion == 0)
             {
                 JalsaTra.Global.PushError("HistoryDirectory Not Found");
                 return;
@@ -331,7 +330,7 @@ namespace MacroTrader
             
             // Each remaining subfolder is treated as a server folder. Its name, up to the first
             // '-', becomes the terminal's display name.
-            string[] dirs = Directory.GetDirectories(auxx);
+            string[] dirs = Directory.GetDirectories(sDir);
             string[] files = null;
             try
             {
@@ -349,8 +348,8 @@ namespace MacroTrader
                             int index = dir.IndexOf("-");
                             if (index > 0)
                             {
-                                ofdN.TerminalName = dir.Substring(0, index);
-                                ofdN.TerminalName = ofdN.TerminalName.Substring(ofdN.TerminalName.LastIndexOf("\\") + 1);
+                                newTerminal.TerminalName = dir.Substring(0, index);
+                                newTerminal.TerminalName = newTerminal.TerminalName.Substring(newTerminal.TerminalName.LastIndexOf("\\") + 1);
                             }
                         }
                         catch (Exception ex)
@@ -359,7 +358,7 @@ namespace MacroTrader
                         }
                         // Version 5 keeps one history folder per symbol. Version 4 keeps .hst
                         // files directly in the server folder.
-                        if(ofdN.TerminalVersion == 5) files = Directory.GetDirectories(dir + "\\history\\");
+                        if(newTerminal.TerminalVersion == 5) files = Directory.GetDirectories(dir + "\\history\\");
                         else files = Directory.GetFiles(dir);
 
                         try
@@ -367,11 +366,11 @@ namespace MacroTrader
                             foreach (string f in files)
                             {
                                 FileInfo fi = new FileInfo(f);
-                                if ((ofdN.TerminalVersion == 5) || ((ofdN.TerminalVersion == 4) && (fi.Extension.ToLower() == ".hst")))
+                                if ((newTerminal.TerminalVersion == 5) || ((newTerminal.TerminalVersion == 4) && (fi.Extension.ToLower() == ".hst")))
                                 {
                                     foreach (string s in JalsaTra.Global.ForexSymbols)
                                     {
-                                        if (ofdN.TerminalVersion == 4)
+                                        if (newTerminal.TerminalVersion == 4)
                                         {
                                             foreach (string t in JalsaTra.Global.MTPeriods)
                                             {
@@ -381,7 +380,7 @@ namespace MacroTrader
                                                 // period gives "EURUSD".
                                                 if ((fi.Name.IndexOf(s) >= 0) && (fi.Name.IndexOf(t) >= 0))
                                                 {
-                                                    ofdN.TerminalSymbolDefault = fi.Name.Substring(0, fi.Name.Length - t.Length);
+                                                    newTerminal.TerminalSymbolDefault = fi.Name.Substring(0, fi.Name.Length - t.Length);
                                                     // The first symbol found ends the whole search
                                                     // across all folders. Later servers cannot override
                                                     // it.
@@ -389,7 +388,7 @@ namespace MacroTrader
                                                 }
                                             }
                                         }
-                                        else if (ofdN.TerminalVersion == 5)
+                                        else if (newTerminal.TerminalVersion == 5)
                                         {
                                             try
                                             {
@@ -398,7 +397,7 @@ namespace MacroTrader
                                                 // compared with the same file under the Default
                                                 // server.
                                                 FileInfo fi2 = new FileInfo(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc");
-                                                FileInfo fi3 = new FileInfo((ofdN.TerminalDataPath + "bases\\Default\\History\\" + fi.Name + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc"));
+                                                FileInfo fi3 = new FileInfo((newTerminal.TerminalDataPath + "bases\\Default\\History\\" + fi.Name + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc"));
                                                 if ((fi2.Exists && !fi3.Exists) || (fi2.Length != fi3.Length))
                                                 {
                                                     string symbolFile = "";
@@ -414,7 +413,7 @@ namespace MacroTrader
                                                     }
                                                     if (symbolFile.IndexOf(s) >= 0)
                                                     {
-                                                        ofdN.TerminalSymbolDefault = symbolFile;
+                                                        newTerminal.TerminalSymbolDefault = symbolFile;
                                                         goto After;
                                                     }
                                                 }
@@ -438,16 +437,16 @@ namespace MacroTrader
             }
 
         After:
-            if (ofdN.TerminalSymbolDefault == "")
+            if (newTerminal.TerminalSymbolDefault == "")
             {
                 JalsaTra.Global.PushError("Default Symbol Not Found");
                 return;
             }
             // Instruments are loaded before the terminal is inserted, so the grid's first view of
             // it already has its list.
-            LoadInstruments(ofdN);
-            model.InsertTerminal(ofdN);
-            dg_terminals.SelectedItem = ofdN;
+            LoadInstruments(newTerminal);
+            model.InsertTerminal(newTerminal);
+            dg_terminals.SelectedItem = newTerminal;
         }
 
         public int InstallFilesToTerminal(ViewModelTerminals terminalInfo)
@@ -540,18 +539,18 @@ namespace MacroTrader
                 if (model.ItemsTerminals.Count > 1)
                 {
                     dg_terminals.SelectedItem = model.ItemsTerminals[0];
-                    checkall_terminal_intruments.DataContext = dg_terminals.SelectedItem;
+                    checkall_terminal_instruments.DataContext = dg_terminals.SelectedItem;
                 }
                 else
                 {
                     dg_instruments.ItemsSource = new List<ViewModelInstruments>();
-                    checkall_terminal_intruments.DataContext = new ViewModelTerminals();
+                    checkall_terminal_instruments.DataContext = new ViewModelTerminals();
                 }
             }
             else
             {
                 dg_instruments.ItemsSource = model.ItemsSelectedTerminal.TerminalInstruments;
-                checkall_terminal_intruments.DataContext = dg_terminals.SelectedItem;
+                checkall_terminal_instruments.DataContext = dg_terminals.SelectedItem;
                 // This replaces the assignment above with a new list that leaves out filter rows.
                 // It is a copy, so later inserts into TerminalInstruments appear only after the
                 // next UpdateView.
@@ -586,14 +585,14 @@ namespace MacroTrader
             else App.rockyModel.mainModel.RemoveProtocol(terminal.TerminalDataPath);
 
             terminal.TerminalStatusInstall = JalsaTra.UserStatusCode.TERMINAL_INSTALLED_NO;
-            string auxx = terminal.TerminalDataPath + "profiles\\default";
-            if (terminal.TerminalVersion == 5) auxx = terminal.TerminalDataPath + "MQL5\\Profiles\\Charts\\Default";
-            if(JalsaTra.Global.CheckIfDirExists(auxx))
+            string sDir = terminal.TerminalDataPath + "profiles\\default";
+            if (terminal.TerminalVersion == 5) sDir = terminal.TerminalDataPath + "MQL5\\Profiles\\Charts\\Default";
+            if(JalsaTra.Global.CheckIfDirExists(sDir))
             {
                 bool bExist = false;
                 try
                 {
-                    foreach (string f in Directory.GetFiles(auxx))
+                    foreach (string f in Directory.GetFiles(sDir))
                     {
                         try
                         {
@@ -644,12 +643,12 @@ namespace MacroTrader
 
             if (terminal.TerminalStatusCode == JalsaTra.UserStatusCode.TERMINAL_MM_RUN_YES)
             {
-                auxx = terminal.TerminalDataPath + "MQL" + terminal.TerminalVersion.ToString() + "\\Files\\mseam";
-                if (JalsaTra.Global.CheckIfDirExists(auxx))
+                sDir = terminal.TerminalDataPath + "MQL" + terminal.TerminalVersion.ToString() + "\\Files\\mseam";
+                if (JalsaTra.Global.CheckIfDirExists(sDir))
                 {
                     try
                     {
-                        foreach (string f in Directory.GetFiles(auxx))
+                        foreach (string f in Directory.GetFiles(sDir))
                         {
                             try
                             {
@@ -680,26 +679,26 @@ namespace MacroTrader
                                     string type = rets[0].Attributes["type"].Value;
                                     string code = rets[0].Attributes["code"].Value;
                                     string ticket = rets[0].Attributes["ticket"].Value;
-                                    string termnal = rets[0].Attributes["terminal"].Value;
+                                    string terminalName = rets[0].Attributes["terminal"].Value;
                                     if (type == "position_modify")
                                     {
-                                        if (code != "0") JalsaTra.Global.PushError("Modify position failed ticket:" + ticket + ", code:" + code + " - [" + termnal + "]");
-                                        else JalsaTra.Global.PushNotice("Modify position success ticket:" + ticket + " - [" + termnal + "]");
+                                        if (code != "0") JalsaTra.Global.PushError("Modify position failed ticket:" + ticket + ", code:" + code + " - [" + terminalName + "]");
+                                        else JalsaTra.Global.PushNotice("Modify position success ticket:" + ticket + " - [" + terminalName + "]");
                                     }
                                     else if (type == "position_close")
                                     {
-                                        if (code != "0") JalsaTra.Global.PushError("Close position failed ticket:" + ticket + ", code:" + code + " - [" + termnal + "]");
-                                        else JalsaTra.Global.PushNotice("Close position success ticket:" + ticket + " - [" + termnal + "]");
+                                        if (code != "0") JalsaTra.Global.PushError("Close position failed ticket:" + ticket + ", code:" + code + " - [" + terminalName + "]");
+                                        else JalsaTra.Global.PushNotice("Close position success ticket:" + ticket + " - [" + terminalName + "]");
                                     }
                                     else if (type == "position_emergency")
                                     {
-                                        if (code != "0") JalsaTra.Global.PushError("Close position failed ticket:" + ticket + ", code:" + code + " - [" + termnal + "]");
-                                        else JalsaTra.Global.PushNotice("Close position success ticket:" + ticket + " - [" + termnal + "]");
+                                        if (code != "0") JalsaTra.Global.PushError("Close position failed ticket:" + ticket + ", code:" + code + " - [" + terminalName + "]");
+                                        else JalsaTra.Global.PushNotice("Close position success ticket:" + ticket + " - [" + terminalName + "]");
                                     }
                                     else if (type == "position_breakeven")
                                     {
-                                        if (code != "0") JalsaTra.Global.PushError("Stop to breakeven position failed ticket:" + ticket + ", code:" + code + " - [" + termnal + "]");
-                                        else JalsaTra.Global.PushNotice("Stop to breakeven position success ticket:" + ticket + " - [" + termnal + "]");
+                                        if (code != "0") JalsaTra.Global.PushError("Stop to breakeven position failed ticket:" + ticket + ", code:" + code + " - [" + terminalName + "]");
+                                        else JalsaTra.Global.PushNotice("Stop to breakeven position success ticket:" + ticket + " - [" + terminalName + "]");
                                     }
                                 }
                             }
@@ -950,14 +949,14 @@ namespace MacroTrader
 
             foreach (string sPath in sArrPaths)
             {
-                string sPathT = sPath;
+                string sTargetPath = sPath;
                 FileInfo fi = new FileInfo(sPath);
                 // Shortcuts are resolved to their target first. Any path containing terminal.exe
                 // or terminal64.exe is then added, without a dialog.
                 if(fi.Extension == ".lnk"){
-                    sPathT = JalsaTra.Global.GetShortcutTargetFile(sPath);
+                    sTargetPath = JalsaTra.Global.GetShortcutTargetFile(sPath);
                 }
-                if (sPathT.IndexOf("terminal.exe") >= 0 || sPathT.IndexOf("terminal64.exe") >= 0) AddTerminal(-1, sPathT);
+                if (sTargetPath.IndexOf("terminal.exe") >= 0 || sTargetPath.IndexOf("terminal64.exe") >= 0) AddTerminal(-1, sTargetPath);
             }
         }
 
@@ -967,7 +966,7 @@ namespace MacroTrader
             JalsaTra.Global.PushError("Already installed - [" + terminal.TerminalName + "]");
         }
 
-        private void checkall_terminal_intruments_Checked(object sender, RoutedEventArgs e)
+        private void checkall_terminal_instruments_Checked(object sender, RoutedEventArgs e)
         {
             if (App.rockyModel.mainModel.ItemsSelectedTerminal == null) return;
             App.rockyModel.mainModel.ItemsSelectedTerminal.SelectAllTerminalInstruments(App.rockyModel.mainModel.ItemsSelectedTerminal.TerminalInstruments);

@@ -222,8 +222,8 @@ namespace QuariRia
             DateTime timeUTC = System.DateTime.UtcNow;
             // The Windows zone id covers both standard and daylight time, so the result follows
             // the Eastern clock all year.
-            TimeZoneInfo cstZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
-            return TimeZoneInfo.ConvertTimeFromUtc(timeUTC, cstZone);
+            TimeZoneInfo estZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
+            return TimeZoneInfo.ConvertTimeFromUtc(timeUTC, estZone);
         }
 
 

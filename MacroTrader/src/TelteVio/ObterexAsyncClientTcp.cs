@@ -135,10 +135,10 @@ namespace TelteVio
                         return false;
                     }
 
-                    IPEndPoint epEventTrigger = new IPEndPoint(adrList[0], Convert.ToInt32(serverPort.Trim()));
+                    IPEndPoint epServer = new IPEndPoint(adrList[0], Convert.ToInt32(serverPort.Trim()));
                     //---------------------------------------------------
                     clientInfo.clientSocket.BeginConnect(
-                        epEventTrigger,
+                        epServer,
                         new AsyncCallback(CallbackConnect),
                         clientInfo.clientSocket);
                     

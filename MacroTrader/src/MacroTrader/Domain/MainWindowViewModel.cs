@@ -794,11 +794,11 @@ namespace MacroTrader.Domain
             }
         }
 
-        public bool RemoveStrategy(ViewModelStrategies newStrategy, bool bForce = false)
+        public bool RemoveStrategy(ViewModelStrategies strategy, bool bForce = false)
         {
             // A running strategy is refused. The caller gets false and nothing is unloaded or
             // removed.
-            if (newStrategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_YES)
+            if (strategy.StrategyStatusRun == UserStatusCode.STRATEGY_RUN_YES)
             {
                 Global.PushError("Unload the loaded strategy before removing");
                 return false;
@@ -806,12 +806,12 @@ namespace MacroTrader.Domain
 
             if (App.rockyModel != null)
             {
-                App.rockyModel.sheetStrategies.UnloadStrategyManual(newStrategy);
+                App.rockyModel.sheetStrategies.UnloadStrategyManual(strategy);
 
                 // The selection is matched by ID, not by reference. Any selected row with the same
                 // ID is cleared.
                 if (App.rockyModel.mainModel.ItemsSelectedStrategy != null &&
-                        App.rockyModel.mainModel.ItemsSelectedStrategy.StrategyID == newStrategy.StrategyID)
+                        App.rockyModel.mainModel.ItemsSelectedStrategy.StrategyID == strategy.StrategyID)
                 {
                     App.rockyModel.mainModel.ItemsSelectedStrategy = null;
                 }
@@ -819,83 +819,83 @@ namespace MacroTrader.Domain
 
             // Each strategy holds one reference to its terminal and one to its expert.
             // RemoveTerminal and RemoveExpert check these counts, so they are released here.
-            newStrategy.StrategyTerminal.TerminalRefs--;
-            newStrategy.StrategyExpert.ExpertRefs--;
-            newStrategy.IsSelected = false;
+            strategy.StrategyTerminal.TerminalRefs--;
+            strategy.StrategyExpert.ExpertRefs--;
+            strategy.IsSelected = false;
 
-            ItemsStrategies.Remove(newStrategy);
+            ItemsStrategies.Remove(strategy);
             OnPropertyChanged("ItemsStrategies");
 
             // The placeholder row is removed without a notice.
-            if (newStrategy.StrategyID != -1)
-                Global.PushNotice("Strategy removed " + newStrategy.StrategyName);
+            if (strategy.StrategyID != -1)
+                Global.PushNotice("Strategy removed " + strategy.StrategyName);
 
             return true;
         }
-        public bool RemoveExpert(ViewModelExperts newExpert)
+        public bool RemoveExpert(ViewModelExperts expert)
         {
             // The placeholder row is never removed, but the call still reports success.
-            if (newExpert.ExpertID == -1)
+            if (expert.ExpertID == -1)
                 return true;
 
             // These counts are released by RemoveStrategy and RemoveMultiStrategy. While any
             // remain, removal is refused and the count is shown.
-            if (newExpert.ExpertRefs > 0)
+            if (expert.ExpertRefs > 0)
             {
-                Global.PushError(newExpert.ExpertName + " is already in use (" + newExpert.ExpertRefs + ")");
+                Global.PushError(expert.ExpertName + " is already in use (" + expert.ExpertRefs + ")");
                 return false;
             }
 
             if (App.rockyModel != null)
             {
                 if (App.rockyModel.mainModel.ItemsSelectedExperts != null &&
-                        App.rockyModel.mainModel.ItemsSelectedExperts.ExpertID == newExpert.ExpertID)
+                        App.rockyModel.mainModel.ItemsSelectedExperts.ExpertID == expert.ExpertID)
                 {
                     App.rockyModel.mainModel.ItemsSelectedExperts = null;
                 }
             }
 
-            newExpert.IsSelected = false;
+            expert.IsSelected = false;
 
-            ItemsExperts.Remove(newExpert);
+            ItemsExperts.Remove(expert);
             OnPropertyChanged("ItemsExperts");
-            Global.PushNotice("Expertadvisor removed " + newExpert.ExpertName);
+            Global.PushNotice("Expertadvisor removed " + expert.ExpertName);
 
             return true;
         }
-        public bool RemoveTerminal(ViewModelTerminals newTerminal)
+        public bool RemoveTerminal(ViewModelTerminals terminal)
         {
             // Same rules as RemoveExpert: the placeholder is kept and reported as removed, and a
             // terminal still referenced is refused.
-            if (newTerminal.TerminalID == -1)
+            if (terminal.TerminalID == -1)
                 return true;
 
-            if (newTerminal.TerminalRefs > 0)
+            if (terminal.TerminalRefs > 0)
             {
-                Global.PushError(newTerminal.TerminalName + " is already in use (" + newTerminal.TerminalRefs + ")");
+                Global.PushError(terminal.TerminalName + " is already in use (" + terminal.TerminalRefs + ")");
                 return false;
             }
 
             if (App.rockyModel != null)
             {
                 if (App.rockyModel.mainModel.ItemsSelectedTerminal != null &&
-                        App.rockyModel.mainModel.ItemsSelectedTerminal.TerminalID == newTerminal.TerminalID)
+                        App.rockyModel.mainModel.ItemsSelectedTerminal.TerminalID == terminal.TerminalID)
                 {
                     App.rockyModel.mainModel.ItemsSelectedTerminal = null;
                 }
             }
 
-            newTerminal.IsSelected = false;
+            terminal.IsSelected = false;
 
-            ItemsTerminals.Remove(newTerminal);
+            ItemsTerminals.Remove(terminal);
             OnPropertyChanged("ItemsTerminals");
-            Global.PushNotice("Terminal removed " + newTerminal.TerminalName);
+            Global.PushNotice("Terminal removed " + terminal.TerminalName);
 
             return true;
         }
-        public bool RemovePosition(ViewModelPositions newPosition)
+        public bool RemovePosition(ViewModelPositions position)
         {
-            ItemsPositions.Remove(newPosition);
+            ItemsPositions.Remove(position);
 
             OnPropertyChanged("ItemsPositions");
 
@@ -903,34 +903,34 @@ namespace MacroTrader.Domain
         }
 
 
-        public bool RemoveMultiStrategy(ViewModelMultiStrategies newMultiStrategy, bool bNotice = true)
+        public bool RemoveMultiStrategy(ViewModelMultiStrategies multiStrategy, bool bNotice = true)
         {
             int i;
 
             // Each action holds one terminal and one expert reference. They are released before
             // the row is removed, whether or not a notice follows.
-            for (i = 0; i < newMultiStrategy.MultiStrategyActions.Count; i++)
+            for (i = 0; i < multiStrategy.MultiStrategyActions.Count; i++)
             {
-                newMultiStrategy.MultiStrategyActions[i].ActionTerminal.TerminalRefs--;
-                newMultiStrategy.MultiStrategyActions[i].ActionExpert.ExpertRefs--;
+                multiStrategy.MultiStrategyActions[i].ActionTerminal.TerminalRefs--;
+                multiStrategy.MultiStrategyActions[i].ActionExpert.ExpertRefs--;
             }
 
             if (App.rockyModel != null)
             {
                 if (App.rockyModel.mainModel.ItemsSelectedMultiStrategy != null &&
-                        App.rockyModel.mainModel.ItemsSelectedMultiStrategy.MultiStrategyID == newMultiStrategy.MultiStrategyID)
+                        App.rockyModel.mainModel.ItemsSelectedMultiStrategy.MultiStrategyID == multiStrategy.MultiStrategyID)
                 {
                     App.rockyModel.mainModel.ItemsSelectedMultiStrategy = null;
                 }
             }
 
 
-            newMultiStrategy.IsSelected = false;
-            ItemsMultiStrategies.Remove(newMultiStrategy);
+            multiStrategy.IsSelected = false;
+            ItemsMultiStrategies.Remove(multiStrategy);
             OnPropertyChanged("ItemsMultiStrategies");
             // bNotice false removes silently. The placeholder never gets a notice.
-            if (newMultiStrategy.MultiStrategyID != -1 && bNotice)
-                Global.PushNotice("Auto-Trading removed " + newMultiStrategy.MultiStrategyName);
+            if (multiStrategy.MultiStrategyID != -1 && bNotice)
+                Global.PushNotice("Auto-Trading removed " + multiStrategy.MultiStrategyName);
 
             return true;
         }

@@ -158,12 +158,12 @@ namespace MacroTrader.ViewModel
 
             DemoItems = new[]
             {
-                new DemoItem((object)sheetStrategies),
-                new DemoItem((object)sheetExperts),
-                new DemoItem((object)sheetTerminals),
-                new DemoItem((object)sheetPositions),
-                new DemoItem((object)sheetSettings),
-                new DemoItem((object)sheetMultiStrategies)
+                new DemoItem(sheetStrategies),
+                new DemoItem(sheetExperts),
+                new DemoItem(sheetTerminals),
+                new DemoItem(sheetPositions),
+                new DemoItem(sheetSettings),
+                new DemoItem(sheetMultiStrategies)
             };
             // The sheets are handed to the main model before their own InitModel runs.
             mainModel.SetDemoItems(DemoItems);
@@ -249,10 +249,8 @@ namespace MacroTrader.ViewModel
                 Global.CopyFileTo(fn, App.AppConfig, true);
                 Global.DeleteFile(fn);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String t1 = e.StackTrace;
-                String t2 = e.Message;
             }
         }
 
@@ -270,10 +268,8 @@ namespace MacroTrader.ViewModel
                 var obj = xs.Read(fn);
                 return (MainWindowViewModel)obj;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String t1 = e.StackTrace;
-                String t2 = e.Message;
                 if (Global.CheckIfFileExists(App.AppConfig))
                     Global.CopyFileTo(App.AppConfig, App.AppConfig + ".bak", true);
             }
