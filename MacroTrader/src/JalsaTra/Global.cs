@@ -492,8 +492,7 @@ namespace JalsaTra
                         // The subfolder name is not added to the path, so files with the same name
                         // from different folders collide. With overwrite true, the one copied last
                         // wins.
-                        string temppath = destDirName;
-                        if (!CopyDirFilesTo(subdir.FullName, temppath, copySubDirs, overwrite)) return false;
+                        if (!CopyDirFilesTo(subdir.FullName, destDirName, copySubDirs, overwrite)) return false;
                     }
                 }
             }

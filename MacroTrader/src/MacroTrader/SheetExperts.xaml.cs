@@ -65,13 +65,13 @@ namespace MacroTrader
                     filename = sMx4file;
                 }
 
-                FileInfo m = new FileInfo(filename);
+                FileInfo fi = new FileInfo(filename);
                 // The robot file is copied into the profile's experts folder first, because
                 // LoadDefaultParams reads it from there, not from the source path.
-                Global.CopyFileTo(filename, Global.GetMTProfileFolder() + "experts\\" + m.Name, true);
+                Global.CopyFileTo(filename, Global.GetMTProfileFolder() + "experts\\" + fi.Name, true);
 
-                expert.ExpertName = m.Name.Substring(0, m.Name.Length - m.Extension.Length);
-                expert.ExpertFile = m.Name;
+                expert.ExpertName = fi.Name.Substring(0, fi.Name.Length - fi.Extension.Length);
+                expert.ExpertFile = fi.Name;
             }
             else
             {
@@ -98,11 +98,11 @@ namespace MacroTrader
                     return;
                 }
 
-                FileMx4Manager ts = new FileMx4Manager();
-                ts.ReadFromFile(Global.GetMTProfileFolder() + "experts\\" + expert.ExpertFile);
+                FileMx4Manager archive = new FileMx4Manager();
+                archive.ReadFromFile(Global.GetMTProfileFolder() + "experts\\" + expert.ExpertFile);
                 // Defaults come from the first settings entry packed in the file; a file with none
                 // throws and leaves the expert with no params.
-                MemoryStream msIni = new MemoryStream(ts.filepack.listSets[0].sContent);
+                MemoryStream msIni = new MemoryStream(archive.filepack.listSets[0].sContent);
 
                 StreamReader ini = new StreamReader(msIni);
                 IniParser.FileIniDataParser parser = new IniParser.FileIniDataParser();
@@ -131,12 +131,12 @@ namespace MacroTrader
 
                 foreach (var parameter in data.Global)
                 {
-                    string ty = parameter.KeyName;
+                    string keyName = parameter.KeyName;
 
                     // A typed key has the form type:name:mandatory:nickname:tooltip, e.g.
                     // "int:Lots:1::Lot size" gives a mandatory param whose nickname falls back to
                     // "Lots"; a key without colons is kept as a plain name/value pair.
-                    string[] words = ty.Split(':');
+                    string[] words = keyName.Split(':');
 
                     if (words.Length > 1)
                     {
@@ -159,7 +159,7 @@ namespace MacroTrader
                     {
                         expert.AddParams(new ViewModelParams()
                         {
-                            ParamName = ty,
+                            ParamName = keyName,
                             ParamValue = parameter.Value
                         });
                     }
@@ -326,19 +326,19 @@ namespace MacroTrader
             if (files == null) return;
             foreach (var file in files)
             {
-                string xxx = file;
-                FileInfo sm = new FileInfo(file);
-                if (sm.Extension == ".lnk")
+                string sTargetPath = file;
+                FileInfo fi = new FileInfo(file);
+                if (fi.Extension == ".lnk")
                 {
                     // Shortcuts are resolved to their target so a dropped link to a robot file
                     // adds the robot itself.
-                    xxx = Global.GetShortcutTargetFile(file);
+                    sTargetPath = Global.GetShortcutTargetFile(file);
                 }
 
                 // Any path containing ".mx4" anywhere is taken, not only ones ending in it.
-                if (xxx.IndexOf(".mx4") >= 0)
+                if (sTargetPath.IndexOf(".mx4") >= 0)
                 {
-                    AddExpert(null, xxx);
+                    AddExpert(null, sTargetPath);
                 }
             }
         }

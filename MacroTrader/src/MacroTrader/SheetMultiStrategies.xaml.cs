@@ -265,8 +265,8 @@ namespace MacroTrader
             DataGridRow dgr = sender as DataGridRow;
             if (dgr == null)
             { return; }
-            ViewModelMultiStrategies s = dgr.DataContext as ViewModelMultiStrategies;
-            if (s.MultiStrategyID != -1)
+            ViewModelMultiStrategies multistrategy = dgr.DataContext as ViewModelMultiStrategies;
+            if (multistrategy.MultiStrategyID != -1)
             { return; }
 
             dgr.Focusable = true;
@@ -305,8 +305,8 @@ namespace MacroTrader
         /// </summary>
         private void BtnDuplicateSelectedMultiStrategies_Click(object sender, RoutedEventArgs e)
         {
-            int iMulti = model.ItemsMultiStrategies.Count;
-            for (int i = 0; i < iMulti; i++)
+            int nCount = model.ItemsMultiStrategies.Count;
+            for (int i = 0; i < nCount; i++)
             {
                 if (model.ItemsMultiStrategies[i].MultiStrategyID != -1)
                 {
@@ -391,8 +391,8 @@ namespace MacroTrader
             DataGridRow dgr = sender as DataGridRow;
             if (dgr == null)
             { return; }
-            ViewModelConditions s = dgr.DataContext as ViewModelConditions;
-            if (s.ConditionID != -1)
+            ViewModelConditions condition = dgr.DataContext as ViewModelConditions;
+            if (condition.ConditionID != -1)
             { return; }
 
             dgr.Focusable = true;
@@ -473,8 +473,8 @@ namespace MacroTrader
         {
             if (App.rockyModel.mainModel.ItemsSelectedMultiStrategy == null)
             { return; }
-            int iMulti = model.ItemsSelectedMultiStrategy.MultiStrategyConditions.Count;
-            for (int i = 0; i < iMulti; i++)
+            int nCount = model.ItemsSelectedMultiStrategy.MultiStrategyConditions.Count;
+            for (int i = 0; i < nCount; i++)
             {
                 if (model.ItemsSelectedMultiStrategy.MultiStrategyConditions[i].ConditionID != -1)
                 {
@@ -619,8 +619,8 @@ namespace MacroTrader
             DataGridRow dgr = sender as DataGridRow;
             if (dgr == null)
             { return; }
-            ViewModelActions s = dgr.DataContext as ViewModelActions;
-            if (s.ActionID != -1)
+            ViewModelActions action = dgr.DataContext as ViewModelActions;
+            if (action.ActionID != -1)
             { return; }
 
             dgr.Focusable = true;
@@ -679,8 +679,8 @@ namespace MacroTrader
             { return; }
             // The bound is fixed before the loop, so appended copies are not revisited. The ID -1
             // row is skipped.
-            int iMulti = model.ItemsSelectedMultiStrategy.MultiStrategyActions.Count;
-            for (int i = 0; i < iMulti; i++)
+            int nCount = model.ItemsSelectedMultiStrategy.MultiStrategyActions.Count;
+            for (int i = 0; i < nCount; i++)
             {
                 if (model.ItemsSelectedMultiStrategy.MultiStrategyActions[i].ActionID != -1)
                 {

@@ -509,10 +509,10 @@ namespace MacroTrader
                                 int indexChartId = content.IndexOf("\r\nid=");
                                 if(indexChartId>=0)
                                 {
-                                    int indexChartId2 = content.IndexOf("\r\n", indexChartId + 1);
-                                    if(indexChartId2>=0)
+                                    int indexChartIdEnd = content.IndexOf("\r\n", indexChartId + 1);
+                                    if(indexChartIdEnd>=0)
                                     {
-                                        if(strategy.StrategyChartId != "" && strategy.StrategyChartId == content.Substring(indexChartId + 5, indexChartId2 - indexChartId - 5))
+                                        if(strategy.StrategyChartId != "" && strategy.StrategyChartId == content.Substring(indexChartId + 5, indexChartIdEnd - indexChartId - 5))
                                         {
                                             Global.DeleteFile(file1);
                                             Global.PushNotice("Strategy detached " + expert.ExpertName + ", " + strategy.StrategyInstrument + " - [" + terminal.TerminalName + "]");
@@ -607,10 +607,10 @@ namespace MacroTrader
                                     int indexChartId = content.IndexOf("\r\nid=");
                                     if (indexChartId >= 0)
                                     {
-                                        int indexChartId2 = content.IndexOf("\r\n", indexChartId + 1);
-                                        if (indexChartId2 >= 0)
+                                        int indexChartIdEnd = content.IndexOf("\r\n", indexChartId + 1);
+                                        if (indexChartIdEnd >= 0)
                                         {
-                                            strategy.StrategyChartId = content.Substring(indexChartId + 5, indexChartId2 - indexChartId - 5);
+                                            strategy.StrategyChartId = content.Substring(indexChartId + 5, indexChartIdEnd - indexChartId - 5);
                                         }
                                     }
                                     bFind = true;

@@ -396,9 +396,9 @@ namespace MacroTrader
                                                 // with the year taken from GetEstTime. It is
                                                 // compared with the same file under the Default
                                                 // server.
-                                                FileInfo fi2 = new FileInfo(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc");
-                                                FileInfo fi3 = new FileInfo((newTerminal.TerminalDataPath + "bases\\Default\\History\\" + fi.Name + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc"));
-                                                if ((fi2.Exists && !fi3.Exists) || (fi2.Length != fi3.Length))
+                                                FileInfo fiHistory = new FileInfo(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc");
+                                                FileInfo fiDefault = new FileInfo((newTerminal.TerminalDataPath + "bases\\Default\\History\\" + fi.Name + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc"));
+                                                if ((fiHistory.Exists && !fiDefault.Exists) || (fiHistory.Length != fiDefault.Length))
                                                 {
                                                     string symbolFile = "";
                                                     using (FileStream fs = new FileStream(f + "\\" + JalsaTra.Global.GetEstTime().Year.ToString() + ".hcc", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

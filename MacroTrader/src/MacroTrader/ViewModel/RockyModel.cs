@@ -209,11 +209,11 @@ namespace MacroTrader.ViewModel
                 {
                     if (mainModel.ItemsMultiStrategies[nIndex].MultiStrategyID != -1)
                     {
-                        for (int nIndex1 = 0; nIndex1 < mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions.Count; nIndex1++)
+                        for (int nAction = 0; nAction < mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions.Count; nAction++)
                         {
-                            if (mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions[nIndex1].ActionID != -1)
+                            if (mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions[nAction].ActionID != -1)
                             {
-                                sheetMultiStrategies.LoadDefaultParams(mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions[nIndex1], true);
+                                sheetMultiStrategies.LoadDefaultParams(mainModel.ItemsMultiStrategies[nIndex].MultiStrategyActions[nAction], true);
                             }
                         }
                     }
