@@ -60,8 +60,7 @@ namespace MacroTraderAgent
         protected override void OnSourceInitialized(System.EventArgs e)
         {
             base.OnSourceInitialized(e);
-            System.Windows.PresentationSource ps = System.Windows.PresentationSource.FromVisual(this);
-            System.Windows.Interop.HwndSource hs = ps as System.Windows.Interop.HwndSource;
+            System.Windows.Interop.HwndSource hs = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
             // Registered messages only reach this window once the hook is attached to its native
             // handle, which exists from this point.
             if (hs != null) { hs.AddHook(this.WndProc); }
