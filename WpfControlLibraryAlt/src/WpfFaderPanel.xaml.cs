@@ -124,7 +124,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_sell.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_sell.Background = new SolidColorBrush(Colors.Gray);
 					btn_sell.ToolTip = "Click SELL to activate SELL order";
 				}
 				if (gb_enable_buy)
@@ -134,7 +134,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_buy.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_buy.Background = new SolidColorBrush(Colors.Gray);
 					btn_buy.ToolTip = "Click BUY to activate BUY order";
 				}
 				if (gb_enable_all)
@@ -145,7 +145,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_stop.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_stop.Background = new SolidColorBrush(Colors.Gray);
 					btn_stop.ToolTip = "Click GO to activate all orders";
 					btn_stop.Content = "GO";
 				}
@@ -156,13 +156,13 @@ namespace WpfControlLibraryAlt
 					btn_absolute_price.Background = new SolidColorBrush(Color.FromArgb(0xff, 0xdb, 0x99, 0x36)); // orange
 					btn_absolute_price.ToolTip = "Use absolute prices";
 					btn_absolute_price.Content = "Price";
-					btn_spikesize.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_spikesize.Background = new SolidColorBrush(Colors.Gray);
 					btn_spikesize.ToolTip = "Use percent of spike sizes";
 					btn_spikesize.Content = "Spike Size";
 				}
 				else
 				{
-					btn_absolute_price.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_absolute_price.Background = new SolidColorBrush(Colors.Gray);
 					btn_absolute_price.ToolTip = "Use absolute prices";
 					btn_absolute_price.Content = "Price";
 					btn_spikesize.Background = new SolidColorBrush(Color.FromArgb(0xff, 0xdb, 0x99, 0x36)); // orange
@@ -182,8 +182,7 @@ namespace WpfControlLibraryAlt
 		{
 			try
 			{
-				RoutedEventArgs args = new RoutedEventArgs(EvtMouseDown);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtMouseDown));
 			}
 			catch (Exception)
 			{
@@ -217,8 +216,7 @@ namespace WpfControlLibraryAlt
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnSell);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnSell));
 			}
 			catch (Exception)
 			{
@@ -236,8 +234,7 @@ namespace WpfControlLibraryAlt
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnBuy);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnBuy));
 			}
 			catch (Exception)
 			{
@@ -270,8 +267,7 @@ namespace WpfControlLibraryAlt
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnStop);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnStop));
 			}
 			catch (Exception)
 			{
@@ -288,8 +284,7 @@ namespace WpfControlLibraryAlt
 				gb_absolute = !gb_absolute;
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(sender == btn_spikesize ? EvtBtnSpikeSize : EvtBtnAbsolute);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(sender == btn_spikesize ? EvtBtnSpikeSize : EvtBtnAbsolute));
 			}
 			catch (Exception)
 			{
@@ -303,8 +298,7 @@ namespace WpfControlLibraryAlt
 		{
 			try
 			{
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnCloseHalf);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnCloseHalf));
 			}
 			catch (Exception)
 			{

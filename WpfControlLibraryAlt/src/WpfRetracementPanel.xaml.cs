@@ -111,7 +111,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_go_1.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_go_1.Background = new SolidColorBrush(Colors.Gray);
 					btn_go_1.ToolTip = "Click GO to activate Entry 1";
 				}
 				if (gb_go_2)
@@ -121,7 +121,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_go_2.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_go_2.Background = new SolidColorBrush(Colors.Gray);
 					btn_go_2.ToolTip = "Click GO to activate Entry 2";
 				}
 				if (gb_enable_sell)
@@ -131,7 +131,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_sell.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_sell.Background = new SolidColorBrush(Colors.Gray);
 					btn_sell.ToolTip = "Click SELL to activate SELL order";
 				}
 				if (gb_enable_buy)
@@ -141,7 +141,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_buy.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_buy.Background = new SolidColorBrush(Colors.Gray);
 					btn_buy.ToolTip = "Click BUY to activate BUY order";
 				}
 				if (gb_go_all)
@@ -152,7 +152,7 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					btn_stop.Background = new SolidColorBrush(Color.FromArgb(0xff, 0x80, 0x80, 0x80)); // gray
+					btn_stop.Background = new SolidColorBrush(Colors.Gray);
 					btn_stop.ToolTip = "Click GO to activate all entries";
 					btn_stop.Content = "GO";
 				}
@@ -168,8 +168,7 @@ namespace WpfControlLibraryAlt
 		{
 			try
 			{
-				RoutedEventArgs args = new RoutedEventArgs(EvtMouseDown);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtMouseDown));
 			}
 			catch (Exception)
 			{
@@ -202,8 +201,7 @@ namespace WpfControlLibraryAlt
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnGo1);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnGo1));
 			}
 			catch (Exception)
 			{
@@ -221,8 +219,7 @@ namespace WpfControlLibraryAlt
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnGo2);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnGo2));
 			}
 			catch (Exception)
 			{
@@ -240,8 +237,7 @@ namespace WpfControlLibraryAlt
 				gb_enable_sell = !gb_enable_sell;
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnSell);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnSell));
 			}
 			catch (Exception)
 			{
@@ -254,8 +250,7 @@ namespace WpfControlLibraryAlt
 				gb_enable_buy = !gb_enable_buy;
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnBuy);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnBuy));
 			}
 			catch (Exception)
 			{
@@ -274,25 +269,20 @@ namespace WpfControlLibraryAlt
 				}
 				else
 				{
-					// Always true at this point, because the outer branch has already excluded 1.
-					if (gn_delete_passed != 1)
+					if (gb_go_all)
 					{
-						if (gb_go_all)
-						{
-							gb_go_1 = true;
-							gb_go_2 = true;
-						}
-						else
-						{
-							gb_go_1 = false;
-							gb_go_2 = false;
-						}
+						gb_go_1 = true;
+						gb_go_2 = true;
+					}
+					else
+					{
+						gb_go_1 = false;
+						gb_go_2 = false;
 					}
 				}
 				UpdateUI();
 
-				RoutedEventArgs args = new RoutedEventArgs(EvtBtnStop);
-				RaiseEvent(args);
+				RaiseEvent(new RoutedEventArgs(EvtBtnStop));
 			}
 			catch (Exception)
 			{
