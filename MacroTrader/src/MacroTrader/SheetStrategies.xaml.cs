@@ -477,15 +477,15 @@ namespace MacroTrader
                 return;
             }
 
-            var tempPath = terminal.TerminalDataPath + @"profiles\default";
+            var chartsPath = terminal.TerminalDataPath + @"profiles\default";
             if (terminal.TerminalVersion == 5)
             {
-                tempPath = terminal.TerminalDataPath + @"MQL5\Profiles\Charts\Default";
+                chartsPath = terminal.TerminalDataPath + @"MQL5\Profiles\Charts\Default";
             }
             string[] files = null;
             try
             {
-                files = Directory.GetFiles(tempPath);
+                files = Directory.GetFiles(chartsPath);
             }
             catch (Exception e)
             {
@@ -493,14 +493,14 @@ namespace MacroTrader
             }
             if (files != null)
             {
-                foreach (var file1 in files)
+                foreach (var file in files)
                 {
                     try
                     {
-                        var info = new System.IO.FileInfo(file1);
+                        var info = new System.IO.FileInfo(file);
                         if (info.Extension.ToLower() != ".chr")
                             continue;
-                        string content = File.ReadAllText(file1);
+                        string content = File.ReadAllText(file);
                         if (content.IndexOf(@"name=" + name) >= 0)
                         {
                             if (content.IndexOf(@"name=lbl_macrotraderea_" + strategy.StrategyID) >= 0
@@ -514,7 +514,7 @@ namespace MacroTrader
                                     {
                                         if(strategy.StrategyChartId != "" && strategy.StrategyChartId == content.Substring(indexChartId + 5, indexChartIdEnd - indexChartId - 5))
                                         {
-                                            Global.DeleteFile(file1);
+                                            Global.DeleteFile(file);
                                             Global.PushNotice("Strategy detached " + expert.ExpertName + ", " + strategy.StrategyInstrument + " - [" + terminal.TerminalName + "]");
                                         }
                                     }
@@ -574,16 +574,16 @@ namespace MacroTrader
 
             if (terminal.TerminalStatusRun == UserStatusCode.TERMINAL_RUN_YES)
             {
-                var tempPath = terminal.TerminalDataPath + @"profiles\default";
+                var chartsPath = terminal.TerminalDataPath + @"profiles\default";
                 if (terminal.TerminalVersion == 5)
                 {
-                    tempPath = terminal.TerminalDataPath + @"MQL5\Profiles\Charts\Default";
+                    chartsPath = terminal.TerminalDataPath + @"MQL5\Profiles\Charts\Default";
                 }
                 string[] files = null;
                 var bFind = false;
                 try
                 {
-                    files = Directory.GetFiles(tempPath);
+                    files = Directory.GetFiles(chartsPath);
                 }
                 catch (Exception e)
                 {
@@ -591,14 +591,14 @@ namespace MacroTrader
                 }
                 if (files != null)
                 {
-                    foreach (var file1 in files)
+                    foreach (var file in files)
                     {
                         try
                         {
-                            var info = new System.IO.FileInfo(file1);
+                            var info = new System.IO.FileInfo(file);
                             if (info.Extension.ToLower() != ".chr")
                                 continue;
-                            string content = File.ReadAllText(file1);
+                            string content = File.ReadAllText(file);
                             if (content.IndexOf(@"name=" + name) >= 0)
                             {
                                 if (content.IndexOf(@"name=lbl_macrotraderea_" + strategy.StrategyID) >= 0
@@ -1380,10 +1380,10 @@ namespace MacroTrader
 
         private void Button_ClickRunEvent(object sender, RoutedEventArgs e)
         {
-            var news = ((Button)sender).DataContext as ViewModelStrategies;
+            var newsTitle = ((Button)sender).DataContext as ViewModelStrategies;
             for (var i = 0; i < _model.ItemsStrategies.Count; i++)
             {
-                if (_model.ItemsStrategies[i].StrategyID != -1 && news.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText
+                if (_model.ItemsStrategies[i].StrategyID != -1 && newsTitle.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText
                     && _model.ItemsStrategies[i].StrategyStatusRun == UserStatusCode.STRATEGY_RUN_NO)
                 {
                     LoadStrategy(_model.ItemsStrategies[i]);
@@ -1393,10 +1393,10 @@ namespace MacroTrader
 
         private void Button_ClickCloseEvent(object sender, RoutedEventArgs e)
         {
-            var news = ((Button)sender).DataContext as ViewModelStrategies;
+            var newsTitle = ((Button)sender).DataContext as ViewModelStrategies;
             for (var i = 0; i < _model.ItemsStrategies.Count; i++)
             {
-                if (_model.ItemsStrategies[i].StrategyID != -1 && news.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText
+                if (_model.ItemsStrategies[i].StrategyID != -1 && newsTitle.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText
                     && _model.ItemsStrategies[i].StrategyStatusRun == UserStatusCode.STRATEGY_RUN_YES)
                 {
                     UnloadStrategy(_model.ItemsStrategies[i]);
@@ -1406,13 +1406,13 @@ namespace MacroTrader
 
         private void Button_ClickRemoveEvent(object sender, RoutedEventArgs e)
         {
-            var news = ((Button)sender).DataContext as ViewModelStrategies;
+            var newsTitle = ((Button)sender).DataContext as ViewModelStrategies;
             int iStart = -1;
             int iEnd = -1;
             bool bRet = true;
             for (var i = 0; i < _model.ItemsStrategies.Count; i++)
             {
-                if (news.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText)
+                if (newsTitle.StrategyNews.EvtDispText == _model.ItemsStrategies[i].StrategyNews.EvtDispText)
                 {
                     if (iStart == -1)
                     {
@@ -1451,7 +1451,7 @@ namespace MacroTrader
             UpdateView(true);
         }
 
-        private void Button_ClickRestoreDefault(object strategy, RoutedEventArgs e)
+        private void Button_ClickRestoreDefault(object sender, RoutedEventArgs e)
         {
             LoadDefaultParams(_model.ItemsSelectedStrategy);
             UpdateView(false);
@@ -1539,7 +1539,7 @@ namespace MacroTrader
                 }
             }
 
-            var sTitle = new ViewModelStrategies
+            var newsTitle = new ViewModelStrategies
             {
                 StrategyID = -1,
                 StrategyName = "",
@@ -1549,7 +1549,7 @@ namespace MacroTrader
                 StrategyLastRow = false,
                 StrategyNewsParent = true
             };
-            var sLoad = new ViewModelStrategies
+            var newsLastRow = new ViewModelStrategies
             {
                 StrategyID = -1,
                 StrategyName = "",
@@ -1566,9 +1566,9 @@ namespace MacroTrader
                     break;
             }
 
-            _model.ItemsStrategies.Insert(i, sLoad);
-            _model.ItemsStrategies.Insert(i, sTitle);
-            return sLoad;
+            _model.ItemsStrategies.Insert(i, newsLastRow);
+            _model.ItemsStrategies.Insert(i, newsTitle);
+            return newsLastRow;
         }
 
         private void checkall_strategies_Checked(object sender,
