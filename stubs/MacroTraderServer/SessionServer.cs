@@ -1,7 +1,8 @@
 // Stand-in for MacroTrader's session server, which cannot be had here. It speaks the client's
 // protocol (MacroTrader's TelteVio/ObterexAsyncClientTcp.cs): JSON texts each ended by <EOF>.
-// connect_req gets a new session id, heartbeat_req a heartbeat_res, login_req is checked against the users file
-// ("username:password" lines), disconnect_req gets disconnect_res and the connection is closed.
+// connect_req gets a new session id, heartbeat_req a heartbeat_res, login_req is checked against
+// the users file ("username:password" lines), disconnect_req gets disconnect_res and the connection
+// is closed.
 using System;
 using System.IO;
 using System.Linq;
